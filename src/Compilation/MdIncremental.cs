@@ -177,7 +177,7 @@ internal sealed class MdParseSession
     this.analysisParts = analysisParts;
     // Oversized input or a failed parse leaves no fragments, so the next ApplyEdits reports
     // ResourceBoundary.
-    fragments = supported && document.Facts.Status == MdStatus.Success ? reuse.Fragments : null;
+    fragments = supported && document.Facts.Status == MdParseStatus.Success ? reuse.Fragments : null;
     Mode = mode;
     Fallback = fallback;
     ReusedBlocks = mode == MdSessionMode.Delta ? reuse.ReusedBlocks : 0;
@@ -229,7 +229,7 @@ internal sealed class MdParseSession
         analysis.PublishSelected<MdDocumentFacts>(facts => facts), analysis.Root);
     // A failed reuse attempt is retried once without previous fragments. The retry cannot recurse
     // because previous is null there.
-    if (previous != null && document.Facts.Status != MdStatus.Success) {
+    if (previous != null && document.Facts.Status != MdParseStatus.Success) {
       MdSessionFallback failure = MdSessionFallback.UnsupportedSyntax;
       foreach (MdDiagnostic diagnostic in document.Facts.Diagnostics)
         if (diagnostic.Origin == "resource" || diagnostic.Reason == "input") {
@@ -292,7 +292,7 @@ internal sealed class MdParseSession
     var newText = builder.ToString();
     var updatedOptions = newOptions ?? options;
     // The first matching reason wins, so a failed snapshot is reported before an options change.
-    var fallback = Document.Facts.Status != MdStatus.Success ? MdSessionFallback.HostileSnapshot
+    var fallback = Document.Facts.Status != MdParseStatus.Success ? MdSessionFallback.HostileSnapshot
       : updatedOptions.Hash != options.Hash ? MdSessionFallback.OptionsChanged
       : !paragraphEditable ? MdSessionFallback.EditOutsideParagraph
       : fragments == null ? MdSessionFallback.ResourceBoundary : MdSessionFallback.None;

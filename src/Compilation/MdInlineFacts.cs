@@ -41,10 +41,10 @@ internal static class MdInlineFacts
         }
 
         var parts = new List<MdTextProjection>();
-        foreach (var (node, excluded) in LithoInline.Walk(inlines, includeImageLabels, cancellationToken))
+        foreach (var (node, isExit) in LithoInline.Walk(inlines, includeImageLabels, cancellationToken))
         {
-            // Skips excluded nodes and non-leaf nodes, whose LeafText is null.
-            if (excluded || LeafText(node) is not { } text) continue;
+            // Skips exit events, so each leaf counts once, and non-leaf nodes, whose LeafText is null.
+            if (isExit || LeafText(node) is not { } text) continue;
             if ((node.Projection ?? MdSourceMapping.Unknown(text)) is { } projection) parts.Add(projection);
         }
 

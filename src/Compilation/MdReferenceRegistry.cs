@@ -5,6 +5,12 @@ namespace Velbenia.Compilation;
 
 internal sealed record LithoReference(string Url, string Title);
 
+/// <summary>
+/// A link reference definition as written: its label, body-relative span of the whole definition,
+/// destination span, decoded destination and title.
+/// </summary>
+internal sealed record MdReferenceDefinition(string Label, MdRawRange RawSpan, MdRawRange? DestinationSpan, string Url, string? Title);
+
 internal static class LithoCharacters
 {
     public static bool IsAsciiLetter(char value)

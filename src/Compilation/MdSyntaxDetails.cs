@@ -30,7 +30,7 @@ internal static class MdSyntaxDetails
                 // CellSpans may be missing or shorter than Rows; such cells get a null span
                 // instead of an index error.
                 var span = table.CellSpans is not null && rowIndex < table.CellSpans.Count && cellIndex < table.CellSpans[rowIndex].Count ? table.CellSpans[rowIndex][cellIndex] : (SourceSpan?)null;
-                cells.Add(new MdTableCellSyntax(rowIndex, cellIndex, span is { } value ? new MdRawRange(checked(value.Start + bodyStart), value.Length) : null, MdSourceMapping.Shift(MdInlineFacts.Text(table.Rows[rowIndex][cellIndex], cancellationToken, trackText: true), bodyStart)));
+                cells.Add(new MdTableCellSyntax(rowIndex, cellIndex, span is { } value ? new MdRawRange(checked(value.Start + bodyStart), value.Length) : null, MdSourceMapping.Shift(MdInlineFacts.Text(table.Rows[rowIndex][cellIndex], cancellationToken, includeImageLabels: true), bodyStart)));
             }
         }
         return cells;

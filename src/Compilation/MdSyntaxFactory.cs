@@ -254,32 +254,32 @@ internal static class MdSyntaxFactory
                     MdSyntaxKind.Heading,
                     raw,
                     children,
-                    level: heading.Level,
-                    rawContent: MdSyntaxDetails.RawContent(heading.RawContent, bodyStart),
-                    sourceProjection: MdSourceMapping.Shift(
+                    headingLevel: heading.Level,
+                    contentRawSpan: MdSyntaxDetails.RawContent(heading.RawContent, bodyStart),
+                    content: MdSourceMapping.Shift(
                         MdInlineFacts.Text(heading.Inlines, cancellationToken, true), bodyStart));
             case LithoList list:
                 return new MdSyntaxNode(
                     list.Ordered ? MdSyntaxKind.OrderedList : MdSyntaxKind.BulletList,
                     raw,
                     children,
-                    start: list.Ordered ? list.Start : null,
-                    tight: list.Tight);
+                    orderedListStart: list.Ordered ? list.Start : null,
+                    isTightList: list.Tight);
             case LithoItem item:
                 return new MdSyntaxNode(
                     MdSyntaxKind.ListItem,
                     raw,
                     children,
-                    isChecked: item.Checked);
+                    taskChecked: item.Checked);
             case LithoCode code:
                 return new MdSyntaxNode(
                     code.Fenced ? MdSyntaxKind.FencedCode : MdSyntaxKind.IndentedCode,
                     raw,
                     children,
                     text: code.Text,
-                    fenceInfo: code.Info,
-                    rawContent: Range(code.FenceSyntax?.Content),
-                    sourceProjection: code.FenceSyntax is null
+                    codeInfo: code.Info,
+                    contentRawSpan: Range(code.FenceSyntax?.Content),
+                    content: code.FenceSyntax is null
                         ? MdSourceMapping.Unknown(code.Text)
                         : MdSourceMapping.Shift(code.FenceSyntax.Text, bodyStart));
             case LithoLink link:
@@ -293,14 +293,14 @@ internal static class MdSyntaxFactory
                     link.Image ? MdSyntaxKind.Image : MdSyntaxKind.Link,
                     raw,
                     children,
-                    url: link.Url,
+                    target: link.Url,
                     targetRawSpan: syntheticTarget,
                     title: link.Title,
                     referenceLabel: link.LinkSyntax?.ReferenceLabel,
-                    rawContent: MdSyntaxDetails.LinkLabel(rawText, raw, reference: false, context),
-                    sourceProjection: MdSourceMapping.Shift(
+                    contentRawSpan: MdSyntaxDetails.LinkLabel(rawText, raw, reference: false, context),
+                    content: MdSourceMapping.Shift(
                         MdInlineFacts.Text(link.Label, cancellationToken, true), bodyStart),
-                    labelRawSpan: link.LinkSyntax?.Kind == MdLinkKind.ReferenceUse
+                    referenceLabelRawSpan: link.LinkSyntax?.Kind == MdLinkKind.ReferenceUse
                         ? MdSyntaxDetails.LinkLabel(rawText, raw, reference: true, context)
                         : null);
             case LithoAutolink autolink:
@@ -312,7 +312,7 @@ internal static class MdSyntaxFactory
                     raw,
                     children,
                     text: autolink.Text,
-                    url: autolink.Href,
+                    target: autolink.Href,
                     targetRawSpan: autoTarget);
             case LithoParagraph:
                 return Node(MdSyntaxKind.Paragraph);
@@ -359,20 +359,20 @@ internal static class MdSyntaxFactory
                     raw,
                     children,
                     referenceLabel: definition.Label,
-                    labelRawSpan: Range(definition.LabelSpan),
+                    referenceLabelRawSpan: Range(definition.LabelSpan),
                     footnoteNumber: definition.Number,
-                    normalizedLabel: definition.NormalizedLabel,
-                    isDuplicateFootnote: definition.IsDuplicate);
+                    footnoteNormalizedLabel: definition.NormalizedLabel,
+                    footnoteIsDuplicate: definition.IsDuplicate);
             case LithoFootnoteReference reference:
                 return new MdSyntaxNode(
                     MdSyntaxKind.FootnoteReference,
                     raw,
                     children,
                     referenceLabel: reference.Label,
-                    labelRawSpan: Range(reference.LabelSpan),
+                    referenceLabelRawSpan: Range(reference.LabelSpan),
                     footnoteNumber: reference.Number,
                     footnoteOccurrence: reference.Occurrence,
-                    normalizedLabel: reference.NormalizedLabel);
+                    footnoteNormalizedLabel: reference.NormalizedLabel);
             case LithoMath math:
                 return Node(MdSyntaxKind.MathBlock, text: math.Content);
             case LithoMathInline math:

@@ -106,9 +106,9 @@ internal sealed class MdYamlDocument
         OptionsHash = options.Hash;
         Root = root;
         Diagnostics = MdFreeze.Copy(diagnostics);
-        // No diagnostics means Complete even when root is null. Diagnostics with no root mean
+        // No diagnostics means Success even when root is null. Diagnostics with no root mean
         // Failed; diagnostics with a root mean Partial.
-        Status = diagnostics.Count == 0 ? MdParseStatus.Complete :
+        Status = diagnostics.Count == 0 ? MdParseStatus.Success :
             root is null ? MdParseStatus.Failed : MdParseStatus.Partial;
     }
 

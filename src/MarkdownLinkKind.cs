@@ -1,0 +1,35 @@
+namespace Velbenia;
+
+public enum MarkdownLinkKind
+{
+    Inline = 0,
+    ReferenceUse = 1,
+    AutoUri = 2,
+    AutoEmail = 3,
+    ReferenceDefinition = 4,
+}
+
+/// <summary>How a link found its destination, or that it did not.</summary>
+public enum MarkdownLinkResolution
+{
+    Direct = 0,
+    FullReference = 1,
+    CollapsedReference = 2,
+    ShortcutReference = 3,
+    UnresolvedReference = 4,
+}
+
+public enum MarkdownLinkEditFailure
+{
+    None = 0,
+    SnapshotMismatch = 1,
+    AnalysisIncomplete = 2,
+    LinksUnavailable = 3,
+    LinkNotFound = 4,
+    UnsupportedProfile = 5,
+    UnresolvedReference = 6,
+    UnsupportedLinkKind = 7,
+    UnknownDestinationRange = 8,
+    EmptyDestination = 9,
+    InvalidDestination = 10,
+}
