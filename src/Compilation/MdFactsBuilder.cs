@@ -225,12 +225,31 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
         context.Emit();
         MdRawRange span = Abs(link.Span);
         bool reference = link.LinkSyntax?.Kind == MdLinkKind.ReferenceUse;
-        MdRawRange? target = link.LinkSyntax?.Target is { } syntaxTarget ? Abs(syntaxTarget) : null;
+        MdRawRange? target = link.LinkSyntax?.Target is { } syntaxTarget ? Abs(syntaxTarget)
+            : reference && link.LinkSyntax?.ReferenceLabel is { } referenceLabel ? DefinitionTarget(referenceLabel)
+            : null;
         if (target is { } value && value.End > raw.Length) target = null;
         links.Add(new MdLink(reference ? MdLinkKind.ReferenceUse : MdLinkKind.Inline,
             reference ? ReferenceResolution(span) : MdLinkResolution.Direct,
             span, target, link.Url, link.Title,
             MdInlineFacts.Text(link.Label, cancellationToken, true).Text));
+    }
+
+    private Dictionary<string, MdRawRange?>? definitionTargets;
+
+    /// <summary>A reference use's destination is the one of the first definition of its label.</summary>
+    private MdRawRange? DefinitionTarget(string label)
+    {
+        if (definitionTargets is null)
+        {
+            definitionTargets = new Dictionary<string, MdRawRange?>(StringComparer.Ordinal);
+            foreach (MdReferenceDefinition definition in context.Definitions)
+                definitionTargets.TryAdd(LithoCharacters.NormalizeReferenceLabel(definition.Label, context),
+                    definition.DestinationSpan is { } span ? Shift(span) : null);
+        }
+        return definitionTargets.TryGetValue(LithoCharacters.NormalizeReferenceLabel(label, context), out MdRawRange? target)
+            ? target
+            : null;
     }
 
     /// <summary>
@@ -384,7 +403,7 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
             BodySpan = BodySpan,
             FrontMatter = FrontMatter,
             Headings = MdFreeze.Owned(headingFacts),
-            Sections = BuildSections(),
+            Sections = failure is null ? BuildSections() : MdFreeze.Empty<MdSection>(),
             Links = MdFreeze.Copy(links),
             Fences = MdFreeze.Copy(fences),
             TextRegions = MdFreeze.Copy(regions),

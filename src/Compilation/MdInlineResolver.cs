@@ -9,18 +9,22 @@ namespace Velbenia.Compilation;
 /// </summary>
 /// <remarks>
 /// Conventions. Every Span is the body span of the whole construct: markers, brackets and
-/// destination included, an image's '!' too. Adjacent text is merged into one LithoText whose
+/// destination included, an image's '!' too. Adjacent plain text is merged into one LithoText whose
 /// Projection joins a Linear piece per copied run and an Atomic piece per escape or entity, so
-/// MdSourceMapping.Map of any decoded character gives its own raw characters. Spaces stripped
-/// around a line ending belong to no node. A line break's Projection is the "\n": Linear on the
-/// line ending, Atomic over "\\\n" for a backslash break, whose Span covers both; a hard break by
-/// spaces spans only the line ending (MdSyntaxFactory widens it). A code span, math or autolink
-/// projects its content (inside the markers) linearly. Brackets whose text is a valid label that
-/// matches no definition stay text: with plain content they become one LithoText "[label]" (with
-/// its '!' for an image) carrying UnresolvedReference = the label as written, never merged with
-/// its neighbours; when the brackets hold other inlines, the opening "[" alone carries it. A
-/// failed full reference "[text][label]" marks nothing itself: its "[label]" is then tried as a
-/// shortcut and marks itself.
+/// MdSourceMapping.Map of any decoded character gives its own raw characters; delimiters left
+/// unmatched are plain text. Spaces stripped around a line ending belong to no node. A line
+/// break's Projection is its "\n": Linear on the line ending, Atomic over "\\\n" for a backslash
+/// break, whose Span covers both; a hard break by spaces spans only the line ending's first
+/// character (MdSyntaxFactory widens it). Code spans, math and autolinks project their content
+/// (inside the markers) linearly, a code span's line endings as its spaces. Brackets whose text is
+/// a valid label that matches no definition (shortcut or collapsed) stay text: with plain content
+/// they become their own LithoText "[label]" (with the '!' of an image) carrying
+/// UnresolvedReference = the label as written, never merged with neighbours; when the brackets
+/// hold other inlines, the opening "[" alone carries it. A failed full reference "[text][label]"
+/// marks nothing itself; its "[label]" is then tried as a shortcut and marks itself. Inline
+/// containers (emphasis, strikethrough, links) are nested at most MaxNestingDepth deep, counted
+/// from 1 within one raw text. Strikethrough takes runs of exactly two '~'; inline math a run of
+/// one or two '$' (see Math).
 /// </remarks>
 internal static class MdInlineResolver
 {
@@ -143,6 +147,7 @@ internal static class MdInlineResolver
         private readonly List<Item> brackets = [];
         // Searches that found nothing from a position find nothing from any later one.
         private readonly Dictionary<(char Marker, int Run), int> failures = [];
+        private Dictionary<int, List<int>>? backticks;
         private readonly Dictionary<string, (int From, int Found)> finds = new(StringComparer.Ordinal);
         private Item? tail;
         private Item? delimiters;
@@ -338,13 +343,7 @@ internal static class MdInlineResolver
         {
             var run = Run(i, '`');
             var open = i + run;
-            var close = Closer('`', run, open, p =>
-            {
-                var q = s.IndexOf('`', p);
-                if (q < 0) return (-1, N);
-                var r = q + Run(q, '`');
-                return (r - q == run ? q : -1, r);
-            });
+            var close = BacktickRun(run, open);
             if (close < 0)
             {
                 AddText(i, run, null);
@@ -373,14 +372,7 @@ internal static class MdInlineResolver
         {
             var run = Run(i, '$');
             var open = i + run;
-            var close = run > 2 || run == 1 && (open >= N || IsWhitespace(s[open])) ? -1 : Closer('$', run, open, p =>
-            {
-                while (p < N && s[p] != '$') p += s[p] == '\\' ? 2 : 1;
-                if (p >= N) return (-1, N);
-                var r = p + Run(p, '$');
-                var valid = r - p == run && p > open && (run == 2 || !IsWhitespace(s[p - 1]) && (r >= N || !char.IsAsciiDigit(s[r])));
-                return (valid ? p : -1, r);
-            });
+            var close = run > 2 || run == 1 && (open >= N || IsWhitespace(s[open])) ? -1 : MathCloser(run, open);
             if (close < 0)
             {
                 AddText(i, run, null);
@@ -393,22 +385,54 @@ internal static class MdInlineResolver
         }
 
         /// <summary>
-        /// Steps from p with next (returning a closer or -1, and where to go on) until a closer is
-        /// found; a failure is remembered per marker and run, as no later opener can succeed.
+        /// The first backtick run of exactly length run starting at or after from, or -1. All runs
+        /// are listed by length on first use, so no code span search rescans the text.
         /// </summary>
-        private int Closer(char marker, int run, int p, Func<int, (int Close, int Next)> next)
+        private int BacktickRun(int run, int from)
         {
-            if (failures.TryGetValue((marker, run), out var failed) && failed <= p) return -1;
-            var start = p;
-            while (p < N)
+            if (backticks is null)
             {
-                var (close, after) = next(p);
-                context.Scan(System.Math.Max(1, after - p));
-                if (close >= 0) return close;
-                p = after;
+                backticks = [];
+                for (var k = s.IndexOf('`'); k >= 0; k = s.IndexOf('`', k))
+                {
+                    var start = k;
+                    k += Run(k, '`');
+                    if (!backticks.TryGetValue(k - start, out var list)) backticks[k - start] = list = [];
+                    list.Add(start);
+                }
+
+                context.Scan(N);
             }
 
-            failures[(marker, run)] = start;
+            if (!backticks.TryGetValue(run, out var starts)) return -1;
+            var index = starts.BinarySearch(from);
+            if (index < 0) index = ~index;
+            return index < starts.Count ? starts[index] : -1;
+        }
+
+        /// <summary>
+        /// A search that found no closer from a position finds none from any later one, so a
+        /// failure is remembered per run length.
+        /// </summary>
+        private int MathCloser(int run, int open)
+        {
+            if (failures.TryGetValue(('$', run), out var failed) && failed <= open) return -1;
+            var p = open;
+            while (p < N)
+            {
+                context.Scan();
+                if (s[p] != '$')
+                {
+                    p += s[p] == '\\' ? 2 : 1;
+                    continue;
+                }
+
+                var r = p + Run(p, '$');
+                if (r - p == run && p > open && (run == 2 || !IsWhitespace(s[p - 1]) && (r >= N || !char.IsAsciiDigit(s[r])))) return p;
+                p = r;
+            }
+
+            failures[('$', run)] = open;
             return -1;
         }
 
@@ -588,7 +612,8 @@ internal static class MdInlineResolver
             {
                 // A full reference "[label]" is looked up alone; "[]" or nothing uses the text.
                 var (labelEnd, full) = LabelAfter(i + 1);
-                var label = full ? s[(i + 2)..(labelEnd - 1)] : s[opener.End..i];
+                // Text longer than any label is not copied, so nested brackets stay linear.
+                var label = full ? s[(i + 2)..(labelEnd - 1)] : i - opener.End <= 1998 ? s[opener.End..i] : string.Empty;
                 end = labelEnd;
                 var valid = LithoCharacters.IsCommonMarkReferenceLabel(label, context);
                 if (!valid || !context.References.TryGetValue(LithoCharacters.NormalizeReferenceLabel(label, context), out var reference))
@@ -608,10 +633,15 @@ internal static class MdInlineResolver
             tail = opener.Prev;
             tail!.Next = null;
             Append(link);
-            // Links may not contain links: every earlier '[' (not "![") is spent.
-            if (!opener.Image)
-                foreach (var bracket in brackets)
-                    if (!bracket.Image) bracket.Active = false;
+            // Links may not contain links: every earlier '[' (not "![") is spent. Below a spent
+            // one all are spent already.
+            for (var k = brackets.Count - 1; k >= 0 && !opener.Image; k--)
+            {
+                if (brackets[k].Image) continue;
+                if (!brackets[k].Active) break;
+                brackets[k].Active = false;
+            }
+
             return end;
         }
 
@@ -688,7 +718,8 @@ internal static class MdInlineResolver
                 while (r < N && s[r] > ' ' && s[r] != '\x7f' && !(s[r] == ')' && depth == 0))
                 {
                     if (s[r] == '\\' && r + 1 < N && LithoCharacters.IsAsciiPunctuation(s[r + 1])) r++;
-                    else if (s[r] == '(') depth++;
+                    // Parentheses nest at most 32 deep, so failed destinations stay cheap.
+                    else if (s[r] == '(' && ++depth > 32) return false;
                     else if (s[r] == ')') depth--;
                     r++;
                 }
@@ -703,14 +734,15 @@ internal static class MdInlineResolver
             q = SkipWhitespace(q);
             if (q > afterDestination && q < N && s[q] is '"' or '\'' or '(')
             {
+                // A title that ran to the end unclosed is remembered: a later one cannot close either.
                 var closing = s[q] == '(' ? ')' : s[q];
-                var close = Closer(closing, 0, q + 1, r =>
-                {
-                    while (r < N && s[r] != closing && !(closing == ')' && s[r] == '('))
-                        r += s[r] == '\\' && r + 1 < N && LithoCharacters.IsAsciiPunctuation(s[r + 1]) ? 2 : 1;
-                    return r < N && s[r] == closing ? (r, r) : (-1, r < N ? N + 1 : N);
-                });
-                if (close < 0) return false;
+                if (failures.TryGetValue((closing, 0), out var failed) && failed <= q + 1) return false;
+                var close = q + 1;
+                while (close < N && s[close] != closing && !(closing == ')' && s[close] == '('))
+                    close += s[close] == '\\' && close + 1 < N && LithoCharacters.IsAsciiPunctuation(s[close + 1]) ? 2 : 1;
+                context.Scan(close - q);
+                if (close >= N) failures[(closing, 0)] = q + 1;
+                if (close >= N || s[close] != closing) return false;
                 title = Decode(q + 1, close);
                 q = SkipWhitespace(close + 1);
             }
@@ -856,20 +888,22 @@ internal static class MdInlineResolver
                 return k < N && s[k] == '>' ? k + 1 : -1;
             }
 
-            if (string.CompareOrdinal(s, i, "<!--", 0, 4) == 0)
+            if (At(i, "<!--"))
             {
-                if (string.CompareOrdinal(s, i + 4, ">", 0, 1) == 0) return i + 5;
-                if (string.CompareOrdinal(s, i + 4, "->", 0, 2) == 0) return i + 6;
+                if (At(i + 4, ">")) return i + 5;
+                if (At(i + 4, "->")) return i + 6;
                 return End(Find("-->", i + 4), 3);
             }
 
             if (s[i + 1] == '?') return End(Find("?>", i + 2), 2);
-            if (string.CompareOrdinal(s, i, "<![CDATA[", 0, 9) == 0) return End(Find("]]>", i + 9), 3);
+            if (At(i, "<![CDATA[")) return End(Find("]]>", i + 9), 3);
             if (s[i + 1] == '!' && i + 2 < N && LithoCharacters.IsAsciiLetter(s[i + 2])) return End(Find(">", i + 2), 1);
             return -1;
 
             static int End(int found, int length) => found < 0 ? -1 : found + length;
         }
+
+        private bool At(int i, string text) => i + text.Length <= N && string.CompareOrdinal(s, i, text, 0, text.Length) == 0;
 
         private int TagName(int k)
         {
