@@ -22,11 +22,7 @@ internal static class MdBlockParser
     };
 
     internal static IReadOnlyList<LithoBlock> Parse(string body, MdParseContext context, MdFootnoteState? footnotes, MdParagraphReuse? reuse)
-    {
-        ArgumentNullException.ThrowIfNull(body);
-        ArgumentNullException.ThrowIfNull(context);
-        return new Parser(body, context, footnotes, reuse).Run();
-    }
+        => new Parser(body, context, footnotes, reuse).Run();
 
     private enum Kind { Document, Quote, List, Item, Container, Footnote, Paragraph, Heading, Fence, Indented, Html, Math, Table, Break, Reused }
 

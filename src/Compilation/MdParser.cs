@@ -30,16 +30,10 @@ internal static class MdParser
         => Document(Run(rawText, scopeId, sourceId, sourceVersion, options, cancellationToken, null, MdAnalysisParts.AllFacts | MdAnalysisParts.Syntax));
 
     internal static MdAnalysisResult AnalyzeSession(string rawText, MdAnalysisParts parts, string scopeId, string sourceId, string? sourceVersion, MdOptions options, CancellationToken cancellationToken, MdParagraphReuse reuse)
-    {
-        ArgumentNullException.ThrowIfNull(reuse);
-        return Analysis(rawText, parts, scopeId, sourceId, sourceVersion, options, cancellationToken, reuse, keepBlocks: false);
-    }
+        => Analysis(rawText, parts, scopeId, sourceId, sourceVersion, options, cancellationToken, reuse, keepBlocks: false);
 
     internal static MdSyntaxDocument ParseSession(string rawText, string scopeId, string sourceId, string? sourceVersion, MdOptions options, CancellationToken cancellationToken, MdParagraphReuse reuse)
-    {
-        ArgumentNullException.ThrowIfNull(reuse);
-        return Document(Run(rawText, scopeId, sourceId, sourceVersion, options, cancellationToken, reuse, MdAnalysisParts.AllFacts | MdAnalysisParts.Syntax));
-    }
+        => Document(Run(rawText, scopeId, sourceId, sourceVersion, options, cancellationToken, reuse, MdAnalysisParts.AllFacts | MdAnalysisParts.Syntax));
 
     private static MdAnalysisResult Analysis(string rawText, MdAnalysisParts parts, string scopeId, string sourceId, string? sourceVersion, MdOptions options, CancellationToken cancellationToken, MdParagraphReuse? reuse, bool keepBlocks)
     {
