@@ -55,7 +55,6 @@ internal static class MdBlockParser
         internal int InfoStart;
         internal int InfoEnd;
         internal int ContentStart;
-        internal int ContentEnd;
         internal SourceSpan? Closing;
         internal string Name = "";
         internal int Level;
@@ -159,7 +158,6 @@ internal static class MdBlockParser
                         if (indent < 4 && !blank && ClosingRun(node.Marker, node.FenceLength) is { } run)
                         {
                             node.Closing = run;
-                            node.ContentEnd = lineStart;
                             node.End = lineEnd;
                             node.EndLine = lineNumber;
                             Close();
@@ -314,7 +312,6 @@ internal static class MdBlockParser
                     math.Marker = '$';
                     math.FenceLength = 2;
                     math.Indent = indent;
-                    math.ContentStart = lineNext;
                     return 0;
                 }
                 else if (extended && c == ':' && MdBlockSyntax.Run(body, nonSpace, lineEnd, ':') is var colons and >= 3)
@@ -697,7 +694,8 @@ internal static class MdBlockParser
             var text = Content(lines, segments);
             var info = MdBlockSyntax.Decode(body[node.InfoStart..node.InfoEnd]);
             var word = info.AsSpan().IndexOfAny(' ', '\t');
-            var contentEnd = node.Closing.HasValue ? node.ContentEnd : lines.Count > 0 ? lines[^1].Next : node.ContentStart;
+            // Every line up to a closing fence is a content line, so the last one ends the content.
+            var contentEnd = lines.Count > 0 ? lines[^1].Next : node.ContentStart;
             return new LithoCode(true, text, info.Length == 0 ? null : word < 0 ? info : info[..word], span)
             {
                 FenceSyntax = new MdFenceSyntax(

@@ -137,10 +137,10 @@ internal static class MdBlockSyntax
         };
     }
 
-    private static bool StartsWith(string text, int index, int end, string value)
+    internal static bool StartsWith(string text, int index, int end, string value)
         => end - index >= value.Length && string.CompareOrdinal(text, index, value, 0, value.Length) == 0;
 
-    private static int TagName(string text, int index, int end)
+    internal static int TagName(string text, int index, int end)
     {
         if (index >= end || !LithoCharacters.IsAsciiLetter(text[index])) return -1;
         while (index < end && (LithoCharacters.IsAsciiLetterOrDigit(text[index]) || text[index] == '-')) index++;
@@ -238,61 +238,28 @@ internal static class MdBlockSyntax
     {
         definition = default;
         if (p >= text.Length || text[p] != '[') return false;
-        var cursor = p + 1;
-        while (cursor < text.Length && text[cursor] != ']')
-        {
-            if (text[cursor] == '[' || cursor - p > 1000) return false;
-            cursor += text[cursor] == '\\' && cursor + 1 < text.Length && LithoCharacters.IsAsciiPunctuation(text[cursor + 1]) ? 2 : 1;
-        }
-        if (cursor + 1 >= text.Length || text[cursor + 1] != ':') return false;
-        var label = text[(p + 1)..cursor];
+        var labelClose = LabelClose(text, p);
+        if (!StartsWith(text, labelClose, text.Length, "]:")) return false;
+        var label = text[(p + 1)..labelClose];
         if (!LithoCharacters.IsCommonMarkReferenceLabel(label, context)) return false;
-        cursor = SkipLineSpace(text, cursor + 2);
-        int destinationStart, destinationEnd;
-        if (cursor < text.Length && text[cursor] == '<')
-        {
-            destinationStart = cursor + 1;
-            for (cursor = destinationStart; cursor < text.Length && text[cursor] != '>'; cursor++)
-            {
-                if (text[cursor] is '\n' or '<') return false;
-                if (text[cursor] == '\\' && cursor + 1 < text.Length && LithoCharacters.IsAsciiPunctuation(text[cursor + 1])) cursor++;
-            }
-            if (cursor >= text.Length) return false;
-            destinationEnd = cursor++;
-        }
-        else
-        {
-            destinationStart = cursor;
-            var depth = 0;
-            for (; cursor < text.Length && text[cursor] > ' ' && text[cursor] != '\x7f'; cursor++)
-            {
-                if (text[cursor] == '\\' && cursor + 1 < text.Length && LithoCharacters.IsAsciiPunctuation(text[cursor + 1])) cursor++;
-                else if (text[cursor] == '(' && ++depth > 32) return false;
-                else if (text[cursor] == ')' && --depth < 0) break;
-            }
-            if (cursor == destinationStart || depth > 0) return false;
-            destinationEnd = cursor;
-        }
+        var cursor = LinkDestination(text, SkipLineSpace(text, labelClose + 2), out var destinationStart, out var destinationEnd);
+        // Only "<>" gives an empty destination here.
+        if (cursor < 0 || cursor == destinationStart) return false;
 
         var lineEnd = SkipSpaces(text, cursor, text.Length);
         var titleStart = SkipLineSpace(text, cursor);
-        if (titleStart > cursor && titleStart < text.Length && text[titleStart] is '"' or '\'' or '(')
+        var titleClose = titleStart > cursor && titleStart < text.Length && text[titleStart] is '"' or '\'' or '('
+            ? TitleClose(text, titleStart, out _) : -1;
+        var after = titleClose < 0 ? -1 : SkipSpaces(text, titleClose + 1, text.Length);
+        string? title = null;
+        if (after >= 0 && (after == text.Length || text[after] == '\n'))
         {
-            var close = text[titleStart] == '(' ? ')' : text[titleStart];
-            var titleEnd = titleStart + 1;
-            while (titleEnd < text.Length && text[titleEnd] != close && !(close == ')' && text[titleEnd] == '('))
-                titleEnd += text[titleEnd] == '\\' && titleEnd + 1 < text.Length && LithoCharacters.IsAsciiPunctuation(text[titleEnd + 1]) ? 2 : 1;
-            var after = titleEnd < text.Length && text[titleEnd] == close ? SkipSpaces(text, titleEnd + 1, text.Length) : -1;
-            if (after >= 0 && (after == text.Length || text[after] == '\n'))
-            {
-                definition = new(label, p, destinationStart, destinationEnd, Decode(text[destinationStart..destinationEnd]),
-                    Decode(text[(titleStart + 1)..titleEnd]), titleEnd + 1, Math.Min(after + 1, text.Length));
-                return true;
-            }
+            title = Decode(text[(titleStart + 1)..titleClose]);
+            (cursor, lineEnd) = (titleClose + 1, after);
         }
-        if (lineEnd < text.Length && text[lineEnd] != '\n') return false;
+        else if (lineEnd < text.Length && text[lineEnd] != '\n') return false;
         definition = new(label, p, destinationStart, destinationEnd, Decode(text[destinationStart..destinationEnd]),
-            null, cursor, Math.Min(lineEnd + 1, text.Length));
+            title, cursor, Math.Min(lineEnd + 1, text.Length));
         return true;
 
         static int SkipLineSpace(string text, int index)
@@ -300,6 +267,54 @@ internal static class MdBlockSyntax
             index = SkipSpaces(text, index, text.Length);
             return index < text.Length && text[index] == '\n' ? SkipSpaces(text, index + 1, text.Length) : index;
         }
+    }
+
+    /// <summary>
+    /// The index of the ']' closing the link label whose '[' is at index, or where the scan stopped
+    /// without one: at a '[', at the text end or past 1000 characters.
+    /// </summary>
+    internal static int LabelClose(string text, int index)
+    {
+        var cursor = index + 1;
+        while (cursor < text.Length && cursor - index <= 1000 && text[cursor] is not ('[' or ']'))
+            cursor += LithoCharacters.IsEscape(text, cursor) ? 2 : 1;
+        return cursor;
+    }
+
+    /// <summary>
+    /// A link destination at index: "&lt;…&gt;" within one line, or a possibly empty run without
+    /// spaces or control characters that ends before a ')' outside parentheses, which nest at most
+    /// 32 deep so that failed destinations stay cheap. [from, to) is the destination (to is where
+    /// the scan stopped on failure); returns the index after it, or -1.
+    /// </summary>
+    internal static int LinkDestination(string text, int index, out int from, out int to)
+    {
+        if (index < text.Length && text[index] == '<')
+        {
+            for (from = to = index + 1; to < text.Length && text[to] is not ('>' or '<' or '\n');)
+                to += LithoCharacters.IsEscape(text, to) ? 2 : 1;
+            return to < text.Length && text[to] == '>' ? to + 1 : -1;
+        }
+        var depth = 0;
+        for (from = to = index; to < text.Length && text[to] > ' ' && text[to] != '\x7f' && !(text[to] == ')' && depth == 0); to++)
+        {
+            if (LithoCharacters.IsEscape(text, to)) to++;
+            else if (text[to] == '(' && ++depth > 32) return -1;
+            else if (text[to] == ')') depth--;
+        }
+        return depth == 0 ? to : -1;
+    }
+
+    /// <summary>
+    /// The index of the character closing a link title that '"', '\'' or '(' opens at index, or -1;
+    /// stop is where the scan ended. A title in parentheses may not hold an unescaped '('.
+    /// </summary>
+    internal static int TitleClose(string text, int index, out int stop)
+    {
+        var close = text[index] == '(' ? ')' : text[index];
+        for (stop = index + 1; stop < text.Length && text[stop] != close && !(close == ')' && text[stop] == '(');)
+            stop += LithoCharacters.IsEscape(text, stop) ? 2 : 1;
+        return stop < text.Length && text[stop] == close ? stop : -1;
     }
 
     /// <summary>
@@ -312,32 +327,34 @@ internal static class MdBlockSyntax
         var builder = new StringBuilder(text.Length);
         for (var cursor = 0; cursor < text.Length; cursor++)
         {
-            var value = text[cursor];
-            if (value == '\\' && cursor + 1 < text.Length && LithoCharacters.IsAsciiPunctuation(text[cursor + 1]))
+            if (LithoCharacters.IsEscape(text, cursor)) builder.Append(text[++cursor]);
+            else if (Entity(text, cursor, out var length) is { } decoded)
             {
-                builder.Append(text[++cursor]);
-                continue;
+                builder.Append(decoded);
+                cursor += length - 1;
             }
-            var length = value == '&' ? EntityLength(text, cursor) : 0;
-            if (length > 0)
-            {
-                var token = text.Substring(cursor, length);
-                var decoded = CommonMarkEntities.Decode(token);
-                if (decoded != token)
-                {
-                    builder.Append(decoded);
-                    cursor += length - 1;
-                    continue;
-                }
-            }
-            builder.Append(value);
+            else builder.Append(text[cursor]);
         }
         return builder.ToString();
+    }
+
+    /// <summary>
+    /// The value of the "&amp;name;", "&amp;#123;" or "&amp;#x1F;" reference at index and its length,
+    /// or null when there is none or CommonMarkEntities does not know it.
+    /// </summary>
+    internal static string? Entity(string text, int index, out int length)
+    {
+        length = EntityLength(text, index);
+        if (length == 0) return null;
+        var token = text.Substring(index, length);
+        var decoded = CommonMarkEntities.Decode(token);
+        return decoded == token ? null : decoded;
     }
 
     /// <summary>The length of an "&amp;name;", "&amp;#123;" or "&amp;#x1F;" token at index, or 0.</summary>
     private static int EntityLength(string text, int index)
     {
+        if (text[index] != '&') return 0;
         var cursor = index + 1;
         if (cursor < text.Length && text[cursor] == '#')
         {

@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace Velbenia.Compilation;
 
 /// <summary>
@@ -135,7 +133,7 @@ internal static class MdInlineResolver
         internal Item? Below, Above;
 
         // A bracket opener; Order is the delimiter order when it was pushed.
-        internal bool Bracket, Active;
+        internal bool Active;
     }
 
     private sealed class Parser(LithoRawText raw, MdParseContext context, MdFootnoteState? footnotes)
@@ -177,7 +175,7 @@ internal static class MdInlineResolver
                     while (k > literal && s[k - 1] == ' ') k--;
                     Copy(literal, k);
                     Append(LeafItem(new LithoLineBreak(i - k >= 2, Span(i, i + 1)) { Projection = Local("\n", i, 1, false) }, i, i + 1));
-                    i = literal = SkipSpaces(i + 1);
+                    i = literal = MdBlockSyntax.SkipSpaces(s, i + 1, N);
                     continue;
                 }
 
@@ -259,18 +257,11 @@ internal static class MdInlineResolver
         private MdTextProjection Local(string decoded, int from, int length, bool atomic) =>
             MdSourceMapping.Local(decoded, s.Substring(from, length), map, from, length, atomic);
 
-        private int SkipSpaces(int i)
-        {
-            while (i < N && s[i] is ' ' or '\t') i++;
-            return i;
-        }
-
         private int Run(int i, char c)
         {
-            var end = i;
-            while (end < N && s[end] == c) end++;
-            context.Scan(end - i);
-            return end - i;
+            var run = MdBlockSyntax.Run(s, i, N, c);
+            context.Scan(run);
+            return run;
         }
 
         private static bool IsWhitespace(char c) => LithoCharacters.IsCommonMarkWhitespace(c);
@@ -284,10 +275,10 @@ internal static class MdInlineResolver
             if (i + 1 < N && s[i + 1] == '\n')
             {
                 Append(LeafItem(new LithoLineBreak(true, Span(i, i + 2)) { Projection = Local("\n", i, 2, true) }, i, i + 2));
-                return SkipSpaces(i + 2);
+                return MdBlockSyntax.SkipSpaces(s, i + 2, N);
             }
 
-            if (i + 1 < N && LithoCharacters.IsAsciiPunctuation(s[i + 1]))
+            if (LithoCharacters.IsEscape(s, i))
             {
                 AddText(i, 2, s[i + 1].ToString());
                 return i + 2;
@@ -299,44 +290,12 @@ internal static class MdInlineResolver
 
         private int Ampersand(int i)
         {
-            if (Entity(i, out var end, out var decoded))
-            {
-                AddText(i, end - i, decoded);
-                return end;
-            }
-
-            AddText(i, 1, null);
-            return i + 1;
-        }
-
-        /// <summary>A named, decimal or hexadecimal reference at i that CommonMarkEntities knows.</summary>
-        private bool Entity(int i, out int end, out string decoded)
-        {
-            end = i;
-            decoded = string.Empty;
-            var k = i + 1;
-            var numeric = k < N && s[k] == '#';
-            if (numeric)
-            {
-                k++;
-                var hex = k < N && s[k] is 'x' or 'X';
-                if (hex) k++;
-                var digits = k;
-                while (k < N && k - digits <= 7 && (hex ? char.IsAsciiHexDigit(s[k]) : char.IsAsciiDigit(s[k]))) k++;
-                if (k == digits || k - digits > (hex ? 6 : 7)) return false;
-            }
-            else
-            {
-                if (k >= N || !LithoCharacters.IsAsciiLetter(s[k])) return false;
-                while (k < N && k - i <= 48 && LithoCharacters.IsAsciiLetterOrDigit(s[k])) k++;
-            }
-
-            context.Scan(k - i);
-            if (k >= N || s[k] != ';') return false;
-            var token = s.Substring(i, k + 1 - i);
-            decoded = CommonMarkEntities.Decode(token);
-            end = k + 1;
-            return numeric || decoded != token;
+            // An entity becomes one atomic piece; an unknown one is plain text from its '&'.
+            var decoded = MdBlockSyntax.Entity(s, i, out var length);
+            if (decoded is null) length = 1;
+            context.Scan(length);
+            AddText(i, length, decoded);
+            return i + length;
         }
 
         private int CodeSpan(int i)
@@ -580,7 +539,7 @@ internal static class MdInlineResolver
 
         private int PushBracket(int i, int length)
         {
-            var item = new Item { Kind = Kind.Text, Start = i, End = i + length, Bracket = true, Active = true, Image = length == 2, Order = order };
+            var item = new Item { Kind = Kind.Text, Start = i, End = i + length, Active = true, Image = length == 2, Order = order };
             Append(item);
             brackets.Add(item);
             return i + length;
@@ -596,7 +555,6 @@ internal static class MdInlineResolver
 
             var opener = brackets[^1];
             brackets.RemoveAt(brackets.Count - 1);
-            opener.Bracket = false;
             if (!opener.Active)
             {
                 AddText(i, 1, null);
@@ -611,11 +569,11 @@ internal static class MdInlineResolver
             else
             {
                 // A full reference "[label]" is looked up alone; "[]" or nothing uses the text.
-                var (labelEnd, full) = LabelAfter(i + 1);
+                (end, var fullLabel) = LabelAfter(i + 1);
+                var full = fullLabel is not null;
                 // Text longer than any label is not copied, so nested brackets stay linear.
-                var label = full ? s[(i + 2)..(labelEnd - 1)] : i - opener.End <= 1998 ? s[opener.End..i] : string.Empty;
-                end = labelEnd;
-                var valid = LithoCharacters.IsCommonMarkReferenceLabel(label, context);
+                var label = fullLabel ?? (i - opener.End <= 1998 ? s[opener.End..i] : string.Empty);
+                var valid = full || LithoCharacters.IsCommonMarkReferenceLabel(label, context);
                 if (!valid || !context.References.TryGetValue(LithoCharacters.NormalizeReferenceLabel(label, context), out var reference))
                 {
                     Unresolved(opener, i, valid && !full ? label : null);
@@ -674,22 +632,17 @@ internal static class MdInlineResolver
         }
 
         /// <summary>
-        /// After "]": "[label]" with a valid label gives its end and full; "[]" gives its end; else p.
+        /// After "]": "[label]" with a valid label gives its end and the label; "[]" gives its end; else p.
         /// </summary>
-        private (int End, bool Full) LabelAfter(int p)
+        private (int End, string? Label) LabelAfter(int p)
         {
-            if (p >= N || s[p] != '[') return (p, false);
-            var r = p + 1;
-            while (r < N && r - p <= 1000 && s[r] != ']')
-            {
-                if (s[r] == '[') return (p, false);
-                r += s[r] == '\\' && r + 1 < N && LithoCharacters.IsAsciiPunctuation(s[r + 1]) ? 2 : 1;
-            }
-
+            if (p >= N || s[p] != '[') return (p, null);
+            var r = MdBlockSyntax.LabelClose(s, p);
             context.Scan(r - p);
-            if (r >= N || s[r] != ']') return (p, false);
-            if (r == p + 1) return (r + 1, false);
-            return LithoCharacters.IsCommonMarkReferenceLabel(s[(p + 1)..r], context) ? (r + 1, true) : (p, false);
+            if (r >= N || s[r] != ']') return (p, null);
+            if (r == p + 1) return (r + 1, null);
+            var label = s[(p + 1)..r];
+            return LithoCharacters.IsCommonMarkReferenceLabel(label, context) ? (r + 1, label) : (p, null);
         }
 
         /// <summary>"(destination "title")" at p, destination and title decoded.</summary>
@@ -701,48 +654,19 @@ internal static class MdInlineResolver
             target = default;
             if (p >= N || s[p] != '(') return false;
             var q = SkipWhitespace(p + 1);
-            int from, to;
-            if (q < N && s[q] == '<')
-            {
-                var r = q + 1;
-                while (r < N && s[r] is not ('>' or '<' or '\n'))
-                    r += s[r] == '\\' && r + 1 < N && LithoCharacters.IsAsciiPunctuation(s[r + 1]) ? 2 : 1;
-                context.Scan(r - q);
-                if (r >= N || s[r] != '>') return false;
-                (from, to, q) = (q + 1, r, r + 1);
-            }
-            else
-            {
-                var r = q;
-                var depth = 0;
-                while (r < N && s[r] > ' ' && s[r] != '\x7f' && !(s[r] == ')' && depth == 0))
-                {
-                    if (s[r] == '\\' && r + 1 < N && LithoCharacters.IsAsciiPunctuation(s[r + 1])) r++;
-                    // Parentheses nest at most 32 deep, so failed destinations stay cheap.
-                    else if (s[r] == '(' && ++depth > 32) return false;
-                    else if (s[r] == ')') depth--;
-                    r++;
-                }
-
-                context.Scan(r - q + 1);
-                if (depth != 0 || r == q && (r >= N || s[r] != ')')) return false;
-                (from, to) = (q, r);
-                q = r;
-            }
-
-            var afterDestination = q;
-            q = SkipWhitespace(q);
+            var afterDestination = MdBlockSyntax.LinkDestination(s, q, out var from, out var to);
+            context.Scan(to - q + 1);
+            // An empty bare destination fails below unless a ')' follows at once.
+            if (afterDestination < 0) return false;
+            q = SkipWhitespace(afterDestination);
             if (q > afterDestination && q < N && s[q] is '"' or '\'' or '(')
             {
                 // A title that ran to the end unclosed is remembered: a later one cannot close either.
-                var closing = s[q] == '(' ? ')' : s[q];
-                if (failures.TryGetValue((closing, 0), out var failed) && failed <= q + 1) return false;
-                var close = q + 1;
-                while (close < N && s[close] != closing && !(closing == ')' && s[close] == '('))
-                    close += s[close] == '\\' && close + 1 < N && LithoCharacters.IsAsciiPunctuation(s[close + 1]) ? 2 : 1;
-                context.Scan(close - q);
-                if (close >= N) failures[(closing, 0)] = q + 1;
-                if (close >= N || s[close] != closing) return false;
+                if (failures.TryGetValue((s[q], 0), out var failed) && failed <= q + 1) return false;
+                var close = MdBlockSyntax.TitleClose(s, q, out var stop);
+                context.Scan(stop - q);
+                if (stop >= N) failures[(s[q], 0)] = q + 1;
+                if (close < 0) return false;
                 title = Decode(q + 1, close);
                 q = SkipWhitespace(close + 1);
             }
@@ -763,24 +687,8 @@ internal static class MdInlineResolver
         /// <summary>Local text [from, to) with escapes and entities decoded.</summary>
         private string Decode(int from, int to)
         {
-            var builder = new StringBuilder(to - from);
-            for (var k = from; k < to;)
-            {
-                context.Scan();
-                if (s[k] == '\\' && k + 1 < to && LithoCharacters.IsAsciiPunctuation(s[k + 1]))
-                {
-                    builder.Append(s[k + 1]);
-                    k += 2;
-                }
-                else if (s[k] == '&' && Entity(k, out var end, out var decoded) && end <= to)
-                {
-                    builder.Append(decoded);
-                    k = end;
-                }
-                else builder.Append(s[k++]);
-            }
-
-            return builder.ToString();
+            context.Scan(to - from);
+            return MdBlockSyntax.Decode(s[from..to]);
         }
 
         // ---- autolinks and raw HTML
@@ -845,7 +753,8 @@ internal static class MdInlineResolver
             if (i + 1 >= N) return -1;
             if (LithoCharacters.IsAsciiLetter(s[i + 1]))
             {
-                var k = TagName(i + 1);
+                var k = MdBlockSyntax.TagName(s, i + 1, N);
+                context.Scan(k - i);
                 while (true)
                 {
                     var w = SkipWhitespace(k);
@@ -884,7 +793,9 @@ internal static class MdInlineResolver
             if (s[i + 1] == '/')
             {
                 if (i + 2 >= N || !LithoCharacters.IsAsciiLetter(s[i + 2])) return -1;
-                var k = SkipWhitespace(TagName(i + 2));
+                var k = MdBlockSyntax.TagName(s, i + 2, N);
+                context.Scan(k - i);
+                k = SkipWhitespace(k);
                 return k < N && s[k] == '>' ? k + 1 : -1;
             }
 
@@ -903,15 +814,7 @@ internal static class MdInlineResolver
             static int End(int found, int length) => found < 0 ? -1 : found + length;
         }
 
-        private bool At(int i, string text) => i + text.Length <= N && string.CompareOrdinal(s, i, text, 0, text.Length) == 0;
-
-        private int TagName(int k)
-        {
-            var start = k;
-            while (k < N && (LithoCharacters.IsAsciiLetterOrDigit(s[k]) || s[k] == '-')) k++;
-            context.Scan(k - start);
-            return k;
-        }
+        private bool At(int i, string text) => MdBlockSyntax.StartsWith(s, i, N, text);
 
         /// <summary>IndexOf with the last answer per term kept, so rescans stay linear.</summary>
         private int Find(string term, int from)
@@ -983,7 +886,7 @@ internal static class MdInlineResolver
             var parts = new List<MdTextProjection>(pieces.Count);
             foreach (var piece in pieces)
                 parts.Add(Local(piece.Decoded ?? s.Substring(piece.From, piece.Length), piece.From, piece.Length, piece.Decoded is not null));
-            var projection = parts.Count == 1 ? parts[0] : MdSourceMapping.Join(parts);
+            var projection = MdSourceMapping.Join(parts);
             return new LithoText(projection.Text, Span(start, end)) { Projection = projection };
         }
     }

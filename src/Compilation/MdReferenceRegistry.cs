@@ -59,7 +59,7 @@ internal static class LithoCharacters
             context?.Scan(8L);
             normalizedLength++;
             // CommonMark attributes the escape to the following ASCII punctuation character.
-            if (label[i] == '\\' && i + 1 < label.Length && IsAsciiPunctuation(label[i + 1]))
+            if (IsEscape(label, i))
             {
                 hasText = true;
                 normalizedLength++;
@@ -85,6 +85,10 @@ internal static class LithoCharacters
     {
         return value is >= '!' and <= '/' or >= ':' and <= '@' or >= '[' and <= '`' or >= '{' and <= '~';
     }
+
+    /// <summary>Whether index holds a backslash that escapes the ASCII punctuation after it.</summary>
+    internal static bool IsEscape(string text, int index) =>
+        text[index] == '\\' && index + 1 < text.Length && IsAsciiPunctuation(text[index + 1]);
 
     private static bool IsReferenceWhitespace(char value)
     {
