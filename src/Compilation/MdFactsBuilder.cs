@@ -8,19 +8,21 @@ namespace Velbenia.Compilation;
 /// regions, diagnostics) and builds the MdDocumentFacts. Litho spans are body-relative; everything
 /// kept here is absolute in the raw text.
 /// </summary>
-internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseContext context)
+internal sealed class MdFactsBuilder(string raw, MdParseContext context)
 {
     private readonly CancellationToken cancellationToken = context.CancellationToken;
     private readonly LithoAnchorIds anchors = new(context);
     private readonly List<MdDiagnostic> diagnostics = [];
-    private readonly List<(MdHeading Heading, MdRawRange Span)> headings = [];
+    private readonly List<MdHeading> headings = [];
     private readonly List<MdLink> links = [];
     private readonly List<MdFence> fences = [];
     private readonly List<MdTextRegion> regions = [];
-    private int bodyStart;
 
     internal MdFrontMatter? FrontMatter { get; set; }
     internal MdRawRange? BodySpan { get; set; }
+
+    /// <summary>Where the body starts: the end of the input when there is none.</summary>
+    private int BodyStart => BodySpan?.Start ?? raw.Length;
 
     /// <summary>True when a part of the input parsed with a recoverable error (unterminated front
     /// matter, YAML diagnostics): the status becomes Partial.</summary>
@@ -43,17 +45,15 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
         var ranges = new List<MdRawRange>();
         foreach (MdTextRegion region in regions)
         {
-            if (region.Kind is "fencedCode" or "indentedCode" or "htmlBlock" or "math"
-                && region.RawSpan is { } span && span.Start >= bodyStart)
-                ranges.Add(new MdRawRange(span.Start - bodyStart, span.Length));
+            if (region.Kind is "fencedCode" or "indentedCode" or "htmlBlock" or "math" && region.RawSpan is { } span)
+                ranges.Add(new MdRawRange(span.Start - BodyStart, span.Length));
         }
         return ranges;
     }
 
     /// <summary>Walks the resolved blocks in document order and collects their facts.</summary>
-    internal void CollectBody(IReadOnlyList<LithoBlock> blocks, int start)
+    internal void CollectBody(IReadOnlyList<LithoBlock> blocks)
     {
-        bodyStart = start;
         var stack = new Stack<LithoBlock>();
         PushAll(stack, blocks);
         try
@@ -119,7 +119,7 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
         {
             // Stable sorts: a link that contains an image keeps its place before the image.
             Reorder(links, static link => link.RawSpan.Start);
-            Reorder(regions, static region => region.RawSpan?.Start ?? int.MaxValue);
+            Reorder(regions, static region => region.RawSpan!.Value.Start);
         }
     }
 
@@ -135,19 +135,17 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
         items.AddRange(sorted);
     }
 
-    private MdRawRange Abs(SourceSpan span) => new(checked(span.Start + bodyStart), span.Length);
+    private MdRawRange Abs(SourceSpan span) => new(checked(span.Start + BodyStart), span.Length);
 
-    private MdRawRange Shift(MdRawRange span) => new(checked(span.Start + bodyStart), span.Length);
+    private MdRawRange Shift(MdRawRange span) => new(checked(span.Start + BodyStart), span.Length);
 
     private void AddHeading(LithoHeading heading)
     {
         context.Emit();
-        MdTextProjection text = MdSourceMapping.Shift(MdInlineFacts.Text(heading.Inlines, cancellationToken, true), bodyStart);
+        MdTextProjection text = MdSourceMapping.Shift(MdInlineFacts.Text(heading.Inlines, cancellationToken, true), BodyStart);
         string key = "h" + (headings.Count + 1).ToString(CultureInfo.InvariantCulture);
-        MdRawRange span = Abs(heading.Span);
-        var fact = new MdHeading(key, heading.Level, text, span,
-            MdSyntaxDetails.RawContent(heading.RawContent, bodyStart), anchors.Next(Slug(text.Text)));
-        headings.Add((fact, span));
+        headings.Add(new MdHeading(key, heading.Level, text, Abs(heading.Span),
+            MdSyntaxDetails.RawContent(heading.RawContent, BodyStart), anchors.Next(Slug(text.Text))));
     }
 
     /// <summary>
@@ -271,8 +269,8 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
     private void AddInlineRegion(string kind, LithoInline node, string text)
     {
         MdRawRange span = Abs(node.Span);
-        MdTextProjection content = node.Projection is { } projection && projection.Text == text
-            ? MdSourceMapping.Shift(projection, bodyStart)
+        MdTextProjection content = node.Projection is { } projection
+            ? MdSourceMapping.Shift(projection, BodyStart)
             : Project(text, span);
         AddRegion(kind, span, content);
     }
@@ -280,25 +278,16 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
     private void AddCode(LithoCode code)
     {
         MdRawRange span = Abs(code.Span);
-        if (!code.Fenced)
+        // Only fenced code has FenceSyntax.
+        if (code.FenceSyntax is not { } syntax)
         {
             AddRegion("indentedCode", span, Project(code.Text, span));
             return;
         }
         context.Emit();
-        MdFence fence;
-        if (code.FenceSyntax is { } syntax)
-        {
-            MdTextProjection content = MdSourceMapping.Shift(syntax.Text, bodyStart);
-            fence = new MdFence(span, Abs(syntax.Opening), syntax.Info is { } info ? Abs(info) : null,
-                Abs(syntax.Content), syntax.Closing is { } closing ? Abs(closing) : null,
-                syntax.Closing is not null, syntax.InfoText, content);
-        }
-        else
-        {
-            fence = new MdFence(span, new MdRawRange(span.Start, 0), null, span, null, false,
-                code.Info ?? string.Empty, Project(code.Text, span));
-        }
+        var fence = new MdFence(span, Abs(syntax.Opening), syntax.Info is { } info ? Abs(info) : null,
+            Abs(syntax.Content), syntax.Closing is { } closing ? Abs(closing) : null,
+            syntax.Closing is not null, syntax.InfoText, MdSourceMapping.Shift(syntax.Text, BodyStart));
         fences.Add(fence);
         AddRegion("fencedCode", span, fence.Content);
     }
@@ -306,7 +295,7 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
     private void AddDirective(SourceSpan span, string name)
     {
         // Directive attributes and diagnostics exist only under the docs profile.
-        if (options.ProfileId != MdOptions.DocsProfile) return;
+        if (context.Options.ProfileId != MdOptions.DocsProfile) return;
         if (MdDirectiveSyntax.Parse(raw, Abs(span), name, context) is { } directive)
             diagnostics.AddRange(directive.Diagnostics);
     }
@@ -343,7 +332,7 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
                     if (index >= 0) found = index;
                 }
                 if (found >= 0 || lineEnd >= limit) break;
-                cursor = lineEnd + (raw[lineEnd] == '\r' && lineEnd + 1 < raw.Length && raw[lineEnd + 1] == '\n' ? 2 : 1);
+                cursor = lineEnd + BreakLength(lineEnd);
             }
             if (found < 0) break;
             Add(decoded, found, lineLength, MdSegmentKind.Linear);
@@ -352,7 +341,7 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
             if (newline < 0) break;
             while (cursor < limit && raw[cursor] is not ('\n' or '\r')) cursor++;
             if (cursor >= limit) break;
-            int breakLength = raw[cursor] == '\r' && cursor + 1 < raw.Length && raw[cursor + 1] == '\n' ? 2 : 1;
+            int breakLength = BreakLength(cursor);
             Add(decoded, cursor, breakLength, breakLength == 1 ? MdSegmentKind.Linear : MdSegmentKind.Atomic);
             decoded++;
             cursor += breakLength;
@@ -386,7 +375,7 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
         MdParseStatus status = failure is not null ? MdParseStatus.Failed
             : resource is not null || Incomplete ? MdParseStatus.Partial
             : MdParseStatus.Success;
-        MdHeading[] headingFacts = [.. headings.Select(static entry => entry.Heading)];
+        MdOptions options = context.Options;
         return new MdDocumentFacts
         {
             RawText = raw,
@@ -402,7 +391,7 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
             Status = status,
             BodySpan = BodySpan,
             FrontMatter = FrontMatter,
-            Headings = MdFreeze.Owned(headingFacts),
+            Headings = MdFreeze.Copy(headings),
             Sections = failure is null ? BuildSections() : MdFreeze.Empty<MdSection>(),
             Links = MdFreeze.Copy(links),
             Fences = MdFreeze.Copy(fences),
@@ -421,26 +410,26 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
     /// </summary>
     private IReadOnlyList<MdSection> BuildSections()
     {
-        int start = BodySpan?.Start ?? raw.Length;
         int end = raw.Length;
         var sections = new MdSection[headings.Count + 1];
-        int firstHeading = headings.Count == 0 ? end : headings[0].Span.Start;
-        var preamble = new MdRawRange(start, Math.Max(0, firstHeading - start));
+        int firstHeading = headings.Count == 0 ? end : headings[0].RawSpan.Start;
+        var preamble = new MdRawRange(BodyStart, Math.Max(0, firstHeading - BodyStart));
         sections[0] = new MdSection("preamble", null, null, preamble, preamble);
         var open = new Stack<int>();
         for (int index = 0; index < headings.Count; index++)
         {
-            var (heading, span) = headings[index];
-            while (open.Count != 0 && headings[open.Peek()].Heading.RawLevel >= heading.RawLevel) open.Pop();
-            string? parent = open.Count == 0 ? null : headings[open.Peek()].Heading.LocalKey;
+            MdHeading heading = headings[index];
+            MdRawRange span = heading.RawSpan;
+            while (open.Count != 0 && headings[open.Peek()].RawLevel >= heading.RawLevel) open.Pop();
+            string? parent = open.Count == 0 ? null : headings[open.Peek()].LocalKey;
             open.Push(index);
-            int next = index + 1 < headings.Count ? headings[index + 1].Span.Start : end;
+            int next = index + 1 < headings.Count ? headings[index + 1].RawSpan.Start : end;
             int subtreeEnd = end;
             for (int later = index + 1; later < headings.Count; later++)
             {
-                if (headings[later].Heading.RawLevel <= heading.RawLevel)
+                if (headings[later].RawLevel <= heading.RawLevel)
                 {
-                    subtreeEnd = headings[later].Span.Start;
+                    subtreeEnd = headings[later].RawSpan.Start;
                     break;
                 }
             }
@@ -457,8 +446,11 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
     private int AfterLineBreak(int offset)
     {
         if (offset >= raw.Length || raw[offset] is not ('\r' or '\n')) return offset;
-        return offset + (raw[offset] == '\r' && offset + 1 < raw.Length && raw[offset + 1] == '\n' ? 2 : 1);
+        return offset + BreakLength(offset);
     }
+
+    /// <summary>The length of the line break at offset: 2 for "\r\n", else 1.</summary>
+    private int BreakLength(int offset) => raw[offset] == '\r' && offset + 1 < raw.Length && raw[offset + 1] == '\n' ? 2 : 1;
 
     /// <summary>
     /// Raw positions are all mapped unless the parse failed or stopped at a limit; decoded
@@ -481,7 +473,7 @@ internal sealed class MdFactsBuilder(string raw, MdOptions options, MdParseConte
             reasons.Add("resource:" + resource);
         }
         bool rawComplete = unprojected.Count == 0;
-        foreach (var (heading, _) in headings)
+        foreach (MdHeading heading in headings)
         {
             if (!Unmapped(heading.Text)) continue;
             unprojected.Add(new MdTextRegion("heading", heading.RawSpan, heading.Text));

@@ -140,46 +140,70 @@ internal static class MdFrontMatterScan {
         // A leading BOM is skipped so the marker may follow it. Offsets stay relative to raw, so
         // the opening then starts at 1.
         int cursor = raw.Length > 0 && raw[0] == '\uFEFF' ? 1 : 0;
+        var lines = new Lines(raw, cancellationToken, context, maxHeaderUtf16);
         if (maxHeaderUtf16.HasValue) {
             context?.Scan(cursor);
             // Reads at most four characters. A document with a long first line and no front matter
             // therefore returns before LineEnd walks that line into the header limit.
-            if (!OpeningCandidate(cursor)) {
+            if (!lines.OpeningCandidate(cursor)) {
                 return new MdFrontMatterEnvelope(null, null, null,
                     new MdRawRange(cursor, raw.Length - cursor), 1);
             }
         }
-        int lineEnd = LineEnd(cursor);
-        if (!Marker(cursor, lineEnd)) {
+        int lineEnd = lines.LineEnd(cursor);
+        if (!lines.Marker(cursor, lineEnd)) {
             return new MdFrontMatterEnvelope(null, null, null,
                 new MdRawRange(cursor, raw.Length - cursor), 1);
         }
         var opening = new MdRawRange(cursor, 3);
-        int yamlStart = AfterBreak(lineEnd);
-        cursor = yamlStart;
+        int yamlStart = lines.AfterBreak(lineEnd);
         int line = 2;
-        while (cursor < raw.Length) {
-            cancellationToken.ThrowIfCancellationRequested();
-            lineEnd = LineEnd(cursor);
-            // A closing marker must be exactly "---" on its own line, so "--- " or "----" does not
-            // close the block.
-            if (Marker(cursor, lineEnd)) {
-                int bodyStart = AfterBreak(lineEnd);
-                return new MdFrontMatterEnvelope(opening,
-                    new MdRawRange(yamlStart, cursor - yamlStart),
-                    new MdRawRange(cursor, 3),
-                    new MdRawRange(bodyStart, raw.Length - bodyStart), 1);
-            }
-            cursor = AfterBreak(lineEnd);
-            line++;
+        cursor = lines.Closing(yamlStart, ref line, out int bodyStart);
+        if (cursor >= 0) {
+            return new MdFrontMatterEnvelope(opening,
+                new MdRawRange(yamlStart, cursor - yamlStart),
+                new MdRawRange(cursor, 3),
+                new MdRawRange(bodyStart, raw.Length - bodyStart), 1);
         }
         return new MdFrontMatterEnvelope(opening,
             new MdRawRange(yamlStart, raw.Length - yamlStart), null, null,
             line);
+    }
+
+    /// <summary>Lines.Closing without a header limit, for MissingOpening recovery.</summary>
+    internal static int ClosingLine(string raw, int cursor,
+        MdParseContext context, out int next) {
+        int line = 0;
+        return new Lines(raw, context.CancellationToken, context, null)
+            .Closing(cursor, ref line, out next);
+    }
+
+    /// <summary>The line reading ScanCore and ClosingLine share.</summary>
+    private readonly struct Lines(string raw,
+        CancellationToken cancellationToken, MdParseContext? context,
+        int? maxHeaderUtf16) {
+        // Returns the start of the first line from cursor on that is exactly "---", or -1 when
+        // there is none; next is where the line after it starts, line counts the lines passed.
+        internal int Closing(int cursor, ref int line, out int next) {
+            while (cursor < raw.Length) {
+                cancellationToken.ThrowIfCancellationRequested();
+                int lineEnd = LineEnd(cursor);
+                // A closing marker must be exactly "---" on its own line, so "--- " or "----"
+                // does not close the block.
+                if (Marker(cursor, lineEnd)) {
+                    next = AfterBreak(lineEnd);
+                    return cursor;
+                }
+                cursor = AfterBreak(lineEnd);
+                line++;
+            }
+            next = raw.Length;
+            return -1;
+        }
 
         // Returns the index of the next '\n' or '\r', or raw.Length. Every character is checked
         // against the header limit and charged to the context.
-        int LineEnd(int cursor) {
+        internal int LineEnd(int cursor) {
             while (cursor < raw.Length) {
                 HeaderBoundary(cursor + 1);
                 if (context is not null) {
@@ -195,7 +219,7 @@ internal static class MdFrontMatterScan {
             return cursor;
         }
 
-        bool Marker(int start, int end) {
+        internal bool Marker(int start, int end) {
             if (end - start != 3) {
                 return false;
             }
@@ -205,7 +229,7 @@ internal static class MdFrontMatterScan {
 
         // Consumes one line break: "\n", a lone "\r", or "\r\n" taken as a single break. At end of
         // input it returns end unchanged.
-        int AfterBreak(int end) {
+        internal int AfterBreak(int end) {
             if (end >= raw.Length) {
                 return end;
             }
@@ -225,7 +249,7 @@ internal static class MdFrontMatterScan {
 
         // end is exclusive, so a header may hold exactly maxHeaderUtf16 UTF-16 units. Reaching
         // index maxHeaderUtf16 throws.
-        void HeaderBoundary(int end) {
+        private void HeaderBoundary(int end) {
             if (maxHeaderUtf16.HasValue && end > maxHeaderUtf16.Value) {
                 throw new MdResourceLimit("input");
             }
@@ -233,7 +257,7 @@ internal static class MdFrontMatterScan {
 
         // True only for "---" followed by end of input or a line break, the same test Marker
         // applies but without scanning the rest of the line.
-        bool OpeningCandidate(int start) {
+        internal bool OpeningCandidate(int start) {
             for (int index = 0; index < 3; index++) {
                 if (start + index >= raw.Length) {
                     return false;

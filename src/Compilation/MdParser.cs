@@ -66,7 +66,7 @@ internal static class MdParser
         ArgumentNullException.ThrowIfNull(options);
         cancellationToken.ThrowIfCancellationRequested();
         var context = new MdParseContext(options, cancellationToken);
-        var facts = new MdFactsBuilder(raw, options, context);
+        var facts = new MdFactsBuilder(raw, context);
         int invalid = MdHash.InvalidUnicode(raw, cancellationToken);
         string textHash = invalid < 0 ? MdHash.Compute(raw) : InvalidTextHash(raw);
         if (raw.Length > options.MaxInputUtf16)
@@ -96,7 +96,7 @@ internal static class MdParser
             string bodyText = body is { } span ? raw.Substring(span.Start, span.Length) : string.Empty;
             IReadOnlyList<LithoBlock> blocks = MdBlockParser.Parse(bodyText, context, footnotes, reuse);
             resolved = MdInlineResolver.Resolve(blocks, context, footnotes, reuse);
-            facts.CollectBody(resolved, bodyStart);
+            facts.CollectBody(resolved);
             if ((parts & MdAnalysisParts.Syntax) != 0)
                 root = MdSyntaxFactory.Create(resolved, raw.Length, bodyStart, cancellationToken, facts.Links, context, raw);
             if (unsupported is not null)
@@ -156,19 +156,14 @@ internal static class MdParser
         MdYamlDocument yaml = ParseYaml(raw, yamlSpan, context);
         if (envelope.Closing is not { } closing)
         {
-            facts.FrontMatter = new MdFrontMatter(MdFrontMatterState.Unterminated, opening, yamlSpan, null,
-                YamlNode(yaml.Root, yamlSpan.Start, context), new MdRawRange(raw.Length, 0), envelope.FailureLine)
-            { YamlSyntax = yaml };
-            facts.AddDiagnostic(new MdDiagnostic("LMD004", MdDiagnosticSeverity.Warning,
-                "Frontmatter has no closing delimiter.", opening, "frontmatter", "unterminated"));
             facts.Incomplete = true;
-            PublishYaml(raw, yamlSpan, yaml, facts);
+            PublishFrontMatter(facts, context, yaml, MdFrontMatterState.Unterminated, opening, yamlSpan, null,
+                new MdDiagnostic("LMD004", MdDiagnosticSeverity.Warning,
+                    "Frontmatter has no closing delimiter.", opening, "frontmatter", "unterminated"),
+                new MdRawRange(raw.Length, 0), envelope.FailureLine);
             return null;
         }
-        facts.FrontMatter = new MdFrontMatter(MdFrontMatterState.Terminated, opening, yamlSpan, closing,
-            YamlNode(yaml.Root, yamlSpan.Start, context))
-        { YamlSyntax = yaml };
-        PublishYaml(raw, yamlSpan, yaml, facts);
+        PublishFrontMatter(facts, context, yaml, MdFrontMatterState.Terminated, opening, yamlSpan, closing, null);
         return envelope.Body ?? new MdRawRange(raw.Length, 0);
     }
 
@@ -178,31 +173,15 @@ internal static class MdParser
     /// </summary>
     private static MdRawRange? Recover(string raw, MdRawRange body, MdParseContext context, MdFactsBuilder facts)
     {
-        int cursor = body.Start;
-        while (cursor < raw.Length)
-        {
-            int lineEnd = cursor;
-            while (lineEnd < raw.Length && raw[lineEnd] is not ('\n' or '\r')) lineEnd++;
-            context.Scan(lineEnd - cursor + 1L);
-            if (lineEnd - cursor == 3 && string.CompareOrdinal(raw, cursor, "---", 0, 3) == 0)
-                break;
-            cursor = lineEnd + (lineEnd + 1 < raw.Length && raw[lineEnd] == '\r' && raw[lineEnd + 1] == '\n' ? 2 : 1);
-        }
-        if (cursor >= raw.Length || cursor == body.Start) return null;
-        var yamlSpan = new MdRawRange(body.Start, cursor - body.Start);
+        int marker = MdFrontMatterScan.ClosingLine(raw, body.Start, context, out int bodyStart);
+        if (marker < 0) return null;
+        var yamlSpan = new MdRawRange(body.Start, marker - body.Start);
         MdYamlDocument yaml = ParseYaml(raw, yamlSpan, context);
         if (yaml.Status != MdParseStatus.Success || yaml.Root is not { Kind: MdYamlKind.Mapping }) return null;
-        var closing = new MdRawRange(cursor, 3);
-        int bodyStart = closing.End;
-        if (bodyStart < raw.Length)
-            bodyStart += bodyStart + 1 < raw.Length && raw[bodyStart] == '\r' && raw[bodyStart + 1] == '\n' ? 2 : 1;
-        facts.FrontMatter = new MdFrontMatter(MdFrontMatterState.Recovered, null, yamlSpan, closing,
-            YamlNode(yaml.Root, yamlSpan.Start, context))
-        { YamlSyntax = yaml };
-        facts.AddDiagnostic(new MdDiagnostic("LMD005", MdDiagnosticSeverity.Warning,
-            "Front matter has no opening delimiter; the text before the first '---' line was taken as YAML.",
-            yamlSpan, "frontmatter", "missingOpening"));
-        PublishYaml(raw, yamlSpan, yaml, facts);
+        PublishFrontMatter(facts, context, yaml, MdFrontMatterState.Recovered, null, yamlSpan, new MdRawRange(marker, 3),
+            new MdDiagnostic("LMD005", MdDiagnosticSeverity.Warning,
+                "Front matter has no opening delimiter; the text before the first '---' line was taken as YAML.",
+                yamlSpan, "frontmatter", "missingOpening"));
         return new MdRawRange(bodyStart, raw.Length - bodyStart);
     }
 
@@ -216,12 +195,19 @@ internal static class MdParser
     }
 
     /// <summary>
-    /// Publishes the YAML's text region and its diagnostics (LMD006, origin "yaml", the YAML
-    /// reason), shifted to raw offsets; any YAML diagnostic makes the document Partial.
+    /// Sets the front matter with its YAML tree, adds warning, then publishes the YAML's text
+    /// region and its diagnostics (LMD006, origin "yaml", the YAML reason), shifted to raw offsets;
+    /// any YAML diagnostic makes the document Partial.
     /// </summary>
-    private static void PublishYaml(string raw, MdRawRange span, MdYamlDocument yaml, MdFactsBuilder facts)
+    private static void PublishFrontMatter(MdFactsBuilder facts, MdParseContext context, MdYamlDocument yaml,
+        MdFrontMatterState state, MdRawRange? opening, MdRawRange span, MdRawRange? closing, MdDiagnostic? warning,
+        MdRawRange? failureSpan = null, int? failureLine = null)
     {
-        facts.AddRegion("frontMatter", span, MdTextProjection.CreateOwned(raw.Substring(span.Start, span.Length),
+        facts.FrontMatter = new MdFrontMatter(state, opening, span, closing,
+            YamlNode(yaml.Root, span.Start, context), failureSpan, failureLine)
+        { YamlSyntax = yaml };
+        if (warning is not null) facts.AddDiagnostic(warning);
+        facts.AddRegion("frontMatter", span, MdTextProjection.CreateOwned(yaml.RawText,
             span.Length == 0 ? [] : [new MdSourceSegment(new MdRawRange(0, span.Length), span, MdSegmentKind.Linear)]));
         foreach (MdYamlDiagnostic diagnostic in yaml.Diagnostics)
         {

@@ -116,7 +116,7 @@ internal static partial class MdYamlParser
 
         private void NewLine()
         {
-            pos += s[pos] == '\r' && C(pos + 1) == '\n' ? 2 : 1;
+            pos += BreakLength(pos);
             lineStart = pos;
         }
 
