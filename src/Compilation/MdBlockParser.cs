@@ -208,7 +208,7 @@ internal static class MdBlockParser
             var tip = open[^1];
             var container = open[matched];
             var allMatched = matched == open.Count - 1;
-            var maybeLazy = tip.Kind is Kind.Paragraph or Kind.Table;
+            var maybeLazy = tip.Kind == Kind.Paragraph;
             while (container.Kind is not (Kind.Fence or Kind.Indented or Kind.Html or Kind.Math))
             {
                 FindNonSpace();
@@ -561,8 +561,11 @@ internal static class MdBlockParser
             var parent = node.Parent!;
             if (!TakeDefinitions(node))
             {
-                // A paragraph being closed is always its parent's last child.
+                // A paragraph being closed is always its parent's last child. Definitions that follow
+                // the parent's earlier lines with no blank line still extend it, so a list stays tight.
                 parent.Children.RemoveAt(parent.Children.Count - 1);
+                var before = parent.Children.Count > 0 ? parent.Children[^1].EndLine : parent.EndLine;
+                if (node.StartLine <= before + 1) parent.EndLine = Math.Max(parent.EndLine, node.EndLine);
                 return;
             }
             if (extended && parent.Kind == Kind.Item && parent.Children[0] == node && node.StartLine == parent.StartLine)

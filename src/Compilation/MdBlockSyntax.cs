@@ -112,9 +112,9 @@ internal static class MdBlockSyntax
         if (BlockTags.Contains(name)
             && (IsSpace(after) || after is '>' or '\n' || (after == '/' && nameEnd + 1 < end && text[nameEnd + 1] == '>')))
             return 6;
-        // Kind 7 takes any other tag name, the raw-text names of kind 1 excepted.
+        // Kind 7 takes any other tag name; an open tag with a raw-text name of kind 1 is excepted.
         var fullName = text[nameStart..TagName(text, nameStart, end)];
-        if (Array.Exists(RawTags, tag => tag.Equals(fullName, StringComparison.OrdinalIgnoreCase))) return 0;
+        if (!closing && Array.Exists(RawTags, tag => tag.Equals(fullName, StringComparison.OrdinalIgnoreCase))) return 0;
         var tagEnd = closing ? ClosingTag(text, index, end) : OpenTag(text, index, end);
         return tagEnd > 0 && SkipSpaces(text, tagEnd, end) == end ? 7 : 0;
     }

@@ -55,10 +55,13 @@ public class BlockParserTests
     [InlineData("- a\n- b\n\n- c\n", "UL~[I[P:a] I[P:b] I[P:c]]")] // blank line between items
     [InlineData("- a\n  - b\n\n    c\n- d\n", "UL[I[P:a UL~[I[P:b P:c]]] I[P:d]]")] // blank line inside a nested item
     [InlineData("- a\n  ```\n  b\n\n  ```\n- c\n", "UL[I[P:a C:b//] I[P:c]]")] // blank line inside a fence keeps it tight
+    [InlineData("- [x]:\n  /u\n- b\n", "UL[I[] I[P:b]]")] // a definition over two lines keeps it tight
+    [InlineData("- a\n\n  [x]: /u\n- b\n", "UL~[I[P:a] I[P:b]]")] // but not a blank line before it
     [InlineData("a\n2. b\n*\n\n  c\n", "P:a/2. b/* P:c")] // only "1." and non-empty items interrupt a paragraph
     [InlineData("<div>\na\n\nb\n", "HTML:<div>/a/ P:b")] // kind 6 ends at a blank line
     [InlineData("<pre>\na\n\nb</pre> c\nd\n", "HTML:<pre>/a//b</pre> c/ P:d")] // kind 1 ends on its end tag's line
     [InlineData("p\n<span a='1'>\n\n<span a='1'>\nq\n", "P:p/<span a='1'> HTML:<span a='1'>/q/")] // kind 7 cannot interrupt
+    [InlineData("</SCRIPT>  \n*a*\n", "HTML:</SCRIPT>  /*a*/")] // a closing raw-text tag is kind 7
     [InlineData("```\ncode\n\n", "C:code//")] // unclosed fence runs to the end
     [InlineData("> ```\n> a\nb\n", "Q[C:a/] P:b")] // or to the end of its container
     [InlineData("- foo\n\n\t\tbar\n", "UL~[I[P:foo C:  bar/]]")] // tab stops of four columns
@@ -66,6 +69,7 @@ public class BlockParserTests
     [InlineData("    a\n  \tb\n  c\n", "C:a/b/ P:c")]
     [InlineData(":::tip\n> q\n:::\n::: x\n::::note\ni\n::::\n:::\n", "tip[Q[P:q]] dir:x[note[P:i]]")]
     [InlineData("$$\nx\n\ny\n$$\n| a |\n|:-:|\nb \\| c\n", "M:x//y T[a/b | c]")]
+    [InlineData("| a |\n|---|\n| b |\n    c\n", "T[a/b] C:c/")] // an indented line after a table is code
     public void BuildsBlocksByTheRules(string body, string expected)
         => Assert.Equal(expected, Shape(Parse(body)));
 
