@@ -69,6 +69,9 @@ internal static class CommonMarkCaseFolding
                 parts[1].Split(' ').Select(code => char.ConvertFromUtf32(int.Parse(code, NumberStyles.HexNumber, CultureInfo.InvariantCulture))));
         }
 
+        // Cherokee capitals fold to themselves, while invariant lower-casing maps them to U+AB70-U+ABBF
+        // and U+13F8-U+13FD.
+        for (int code = 0x13A0; code <= 0x13F5; code++) result[code] = char.ConvertFromUtf32(code);
         return result;
     }
 }

@@ -68,6 +68,9 @@ public class InlineResolverTests
         Assert.Equal(["/u", "/v", "/u"], links.Select(link => link.Url));
         Assert.Equal(["REF", "b", "ref"], links.Select(link => link.LinkSyntax!.ReferenceLabel));
         Assert.All(links, link => Assert.Equal((MdLinkKind.ReferenceUse, null), (link.LinkSyntax!.Kind, link.LinkSyntax.Target)));
+        // Labels match under full case folding, which leaves Cherokee capitals as they are.
+        Assert.All(new[] { "[\uAB70]\n\n[\u13A0]: /u\n", "[\u13A0]\n\n[\uAB70]: /u\n", "[\u1E9E]\n\n[SS]: /u\n" },
+            body => Assert.Equal("/u", Assert.IsType<LithoLink>(Both(body)[0]).Url));
 
         var text = Assert.IsType<LithoText>(Both("[nothing] here\n")[0]);
         Assert.Equal(("[nothing]", "nothing", 0, 9), (text.Text, text.UnresolvedReference, text.Span.Start, text.Span.End));
