@@ -462,7 +462,7 @@ internal static partial class MdYamlParser
             var flow = flowLevel > 0;
             var limit = flow ? flowParent : parent;
             var value = new Text(this);
-            var (start, end) = (pos, pos);
+            var (start, end, endLine) = (pos, pos, lineStart);
             while (true)
             {
                 var from = pos;
@@ -474,10 +474,11 @@ internal static partial class MdYamlParser
                     pos++;
                     if (c is not (' ' or '\t')) end = pos;
                 }
+                if (end > from) endLine = lineStart;
                 value.Copy(from, Math.Max(end - from, 0));
                 if (halted || pos >= s.Length || s[pos] is not ('\n' or '\r') || !FoldLines(value, limit, true, false)) break;
             }
-            pos = end;
+            (pos, lineStart) = (end, endLine);
             return Scalar(start, end, MdYamlScalarStyle.Plain, value, true);
         }
 

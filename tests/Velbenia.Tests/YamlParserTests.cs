@@ -144,6 +144,18 @@ public class YamlParserTests
         Assert.Equal("1", Value(document, "a").Value);
     }
 
+    [Theory]
+    [InlineData("title: Hello \n  world\n", 5, 1_000)]
+    [InlineData("- x \n  y\n", 1_000, 10)]
+    public void LimitInsideAFoldedPlainScalarStopsOnItsFirstLine(string text, int maxScalarUtf16, int maxScanUnits)
+    {
+        var document = YamlParser.Parse(text, new YamlParseOptions(maxScalarUtf16: maxScalarUtf16, maxScanUnits: maxScanUnits));
+
+        Assert.Single(document.Diagnostics);
+        Assert.Equal(MarkdownParseStatus.Partial, document.Status);
+        Assert.Equal(text.IndexOf(" \n", StringComparison.Ordinal), document.Root!.RawSpan.Length);
+    }
+
     [Fact]
     public void InputPastTheByteLimitFailsWithoutDecoding()
     {
