@@ -17,8 +17,7 @@ internal sealed record MdParagraphFragment(LithoParagraph Raw, int LineCount,
   internal int ResolveOutput { get; init; }
   internal bool Rebased { get; init; }
 
-  internal MdParagraphFragment? Rebase(int offset, bool isCommonMark,
-    CancellationToken cancellationToken)
+  internal MdParagraphFragment? Rebase(int offset, CancellationToken cancellationToken)
   {
     // A zero shift keeps the spans but clears Rebased, so TryResolve does not count it as rebased
     // a second time.
@@ -47,11 +46,10 @@ internal sealed record MdParagraphFragment(LithoParagraph Raw, int LineCount,
           checked(segment.RawSpan.Value.Start + offset), segment.RawSpan.Value.Length),
         segment.Kind);
     }
-    // The inline span is shifted only under CommonMark; otherwise it is kept as is.
     LithoText shiftedInline = resolved with {
-      Span = isCommonMark ? resolved.Span with {
+      Span = resolved.Span with {
         Start = checked(resolved.Span.Start + offset), End = checked(resolved.Span.End + offset)
-      } : resolved.Span,
+      },
       Projection = MdTextProjection.CreateOwned(projection.Text, shiftedSegments)
     };
     return this with {
@@ -341,7 +339,7 @@ internal sealed class MdParseSession
       // start; only those edits shift it. For example, with edits ending at 10 and 40 and a
       // fragment at 30, low is 1, so the offset is delta[1].
       while (low < high) { var mid = low + (high - low) / 2; if (normalized[mid].Span.End <= contentStart + oldSpan.Start) low = mid + 1; else high = mid; }
-      MdParagraphFragment? rebased = entry.Value.Rebase(delta[low], updatedOptions.IsCommonMark, cancellationToken);
+      MdParagraphFragment? rebased = entry.Value.Rebase(delta[low], cancellationToken);
       // One unshiftable fragment abandons reuse for the whole edit.
       if (rebased == null)
         return Parse(newText, Document.Facts.ScopeId, Document.Facts.SourceId, version,

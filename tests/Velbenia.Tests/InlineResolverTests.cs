@@ -205,5 +205,7 @@ public class InlineResolverTests
         var replay = new MdParagraphReuse(capture.Fragments);
         Assert.Same(resolvedPlain, MdInlineResolver.Resolve([plain], second, null, replay)[0]);
         Assert.Equal((1, first.ScanUnits, first.OutputItems), (replay.ReusedBlocks, second.ScanUnits, second.OutputItems));
+        var moved = capture.Fragments[0].Rebase(4, default)!.Resolved!;
+        Assert.Equal((new SourceSpan(4, 11), new SourceSpan(4, 11)), (moved.Span, moved.Inlines[0].Span));
     }
 }
