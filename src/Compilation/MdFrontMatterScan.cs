@@ -157,7 +157,7 @@ internal static class MdFrontMatterScan {
         }
         var opening = new MdRawRange(cursor, 3);
         int yamlStart = lines.AfterBreak(lineEnd);
-        int line = 2;
+        int line = yamlStart > lineEnd ? 2 : 1;
         cursor = lines.Closing(yamlStart, ref line, out int bodyStart);
         if (cursor >= 0) {
             return new MdFrontMatterEnvelope(opening,
@@ -183,7 +183,7 @@ internal static class MdFrontMatterScan {
         CancellationToken cancellationToken, MdParseContext? context,
         int? maxHeaderUtf16) {
         // Returns the start of the first line from cursor on that is exactly "---", or -1 when
-        // there is none; next is where the line after it starts, line counts the lines passed.
+        // there is none; next is where the line after it starts, line counts the line breaks passed.
         internal int Closing(int cursor, ref int line, out int next) {
             while (cursor < raw.Length) {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -195,7 +195,9 @@ internal static class MdFrontMatterScan {
                     return cursor;
                 }
                 cursor = AfterBreak(lineEnd);
-                line++;
+                if (cursor > lineEnd) {
+                    line++;
+                }
             }
             next = raw.Length;
             return -1;
