@@ -14,7 +14,7 @@ public sealed class MarkdownParseOptions
         int maxOutputItems = 131_072,
         int maxNestingDepth = 200,
         int maxScanUnits = 16_777_216,
-        string? profileId = "lithosharp-markdown/1",
+        string? profileId = MdOptions.DefaultProfile,
         int optionsSchemaVersion = 1)
     {
         // Omits front-matter recovery and input kind, leaving both to MdOptions. The other
@@ -31,7 +31,7 @@ public sealed class MarkdownParseOptions
         int maxOutputItems = 131_072,
         int maxNestingDepth = 200,
         int maxScanUnits = 16_777_216,
-        string? profileId = "lithosharp-markdown/1",
+        string? profileId = MdOptions.DefaultProfile,
         int optionsSchemaVersion = 1)
     {
         // The public enum is cast straight to its internal counterpart. The numeric values of
@@ -56,7 +56,7 @@ public sealed class MarkdownParseOptions
         int maxOutputItems = 131_072,
         int maxNestingDepth = 200,
         int maxScanUnits = 16_777_216,
-        string? profileId = "lithosharp-markdown/1",
+        string? profileId = MdOptions.DefaultProfile,
         int optionsSchemaVersion = 1)
     {
         // Both public enums are cast by numeric value, so MarkdownInputKind and
@@ -151,7 +151,7 @@ public static class MarkdownParser
         MarkdownParseOptions? options = null,
         CancellationToken cancellationToken = default)
         => new(MdFootnotes.Analyze(rawText, scopeId, sourceId, sourceVersion,
-            options?.Core ?? new MdOptions(1_048_576, 131_072, 200, 16_777_216, "velbenia-docs/2", 1), cancellationToken), cancellationToken);
+            options?.Core ?? new MdOptions(1_048_576, 131_072, 200, 16_777_216, MdOptions.DocsProfile, 1), cancellationToken), cancellationToken);
 
     /// <summary>
     /// Scans only target-neutral YAML front matter and its diagnostics.
@@ -217,7 +217,7 @@ public static class MarkdownParser
     /// values match the MarkdownParseOptions constructor defaults, so passing null and passing new
     /// MarkdownParseOptions() use the same limits and profile id.
     /// </summary>
-    private static readonly MdOptions defaultOptions = new(1_048_576, 131_072, 200, 16_777_216, "lithosharp-markdown/1", 1);
+    private static readonly MdOptions defaultOptions = new(1_048_576, 131_072, 200, 16_777_216, MdOptions.DefaultProfile, 1);
 
 }
 
@@ -519,5 +519,5 @@ public sealed class MarkdownFootnoteDocument
     /// Options built with the MarkdownParseOptions defaults carry "lithosharp-markdown/1", so they
     /// report false here.
     /// </summary>
-    public bool IsEnabled => Analysis.ProfileId == "velbenia-docs/2";
+    public bool IsEnabled => Analysis.ProfileId == MdOptions.DocsProfile;
 }

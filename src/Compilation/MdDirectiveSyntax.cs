@@ -151,7 +151,7 @@ internal sealed class MdDirectiveSyntax
         var diagnostics = new List<MdDiagnostic>();
         // Attributes and diagnostics are produced only under this profile. For any other profile
         // both lists stay empty.
-        if (context?.Options.ProfileId == "velbenia-docs/2")
+        if (context?.Options.ProfileId == MdOptions.DocsProfile)
         {
             if (expectedName.Length == 0)
             {

@@ -9,9 +9,7 @@ internal sealed class MdFrontMatterScanResult {
     internal MdFrontMatterScanResult(int rawLength, MdOptions options,
         MdParseStatus status, MdFrontMatterScanState state,
         MdFrontMatterEnvelope? envelope, MdDiagnostic? diagnostic) {
-        // MdLinkEdits.ValidateAnalysis requires this same literal; keep the two identical.
-        ParserVersion =
-            "1/42136e5e42d027dc15b4487b4fe381b21bcaf47ab1d30fb954ec21fbff25560f";
+        ParserVersion = MdParser.ParserVersion;
         ProfileId = options.ProfileId;
         OptionsHash = options.Hash;
         Status = status;

@@ -49,8 +49,7 @@ internal static class MdLinkEdits {
         MdAnalysisAvailability linksAvailability) {
         if (source.SourceId != sourceId || source.Version != sourceVersion ||
             source.TextHash != textHash ||
-            parserVersion !=
-                "1/42136e5e42d027dc15b4487b4fe381b21bcaf47ab1d30fb954ec21fbff25560f") {
+            parserVersion != MdParser.ParserVersion) {
             return MdLinkEditFailure.SnapshotMismatch;
         }
         if (status != MdParseStatus.Success) {
@@ -71,8 +70,8 @@ internal static class MdLinkEdits {
         failure = MdLinkEditFailure.None;
         // Checks run in order and only the first failure is reported, so an unresolved reference
         // wins over an unsupported kind.
-        if (profileId is not ("lithosharp-markdown/1" or "commonmark/0.31.2"
-            or "velbenia-docs/2")) {
+        if (profileId is not (MdOptions.DefaultProfile or MdOptions.CommonMarkProfile
+            or MdOptions.DocsProfile)) {
             failure = MdLinkEditFailure.UnsupportedProfile;
         } else if (resolution == MdLinkResolution.UnresolvedReference) {
             failure = MdLinkEditFailure.UnresolvedReference;

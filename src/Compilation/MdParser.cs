@@ -9,7 +9,6 @@ namespace Velbenia.Compilation;
 /// </summary>
 internal static class MdParser
 {
-    /// <summary>The literal MdFrontMatterScan, MdLinkEdits and MdYamlDocument hold; keep identical.</summary>
     internal const string ParserVersion = "1/42136e5e42d027dc15b4487b4fe381b21bcaf47ab1d30fb954ec21fbff25560f";
     internal const string ContractVersion = "markdown-facts/1";
     internal const string YamlProfileId = "native-yaml/1";

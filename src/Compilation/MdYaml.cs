@@ -42,7 +42,7 @@ internal sealed class MdYamlOptions
     /// </summary>
     internal string Hash => MdHash.Compute(string.Join('/', new[]
     {
-        "native-yaml/1",
+        MdParser.YamlProfileId,
         MaxInputBytes.ToString(System.Globalization.CultureInfo.InvariantCulture),
         MaxInputUtf16.ToString(System.Globalization.CultureInfo.InvariantCulture),
         MaxNestingDepth.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -113,8 +113,8 @@ internal sealed class MdYamlDocument
     }
 
     internal string RawText { get; }
-    internal string ProfileId => "native-yaml/1";
-    internal string ParserVersion => "1/42136e5e42d027dc15b4487b4fe381b21bcaf47ab1d30fb954ec21fbff25560f";
+    internal string ProfileId => MdParser.YamlProfileId;
+    internal string ParserVersion => MdParser.ParserVersion;
     internal string OptionsHash { get; }
     internal MdParseStatus Status { get; }
     internal MdYamlSyntaxNode? Root { get; }
