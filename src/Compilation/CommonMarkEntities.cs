@@ -2180,7 +2180,7 @@ internal static class CommonMarkEntities
             // length is 9 and offset is 3, so 9 - 3 - 1 = 5 digits, "10348". For "&#42;" the
             // length is 5 and offset is 2, so 5 - 2 - 1 = 2 digits, "42". "&#x;" passes the length
             // test above but yields 0 here, which the next check rejects.
-            int intLength = token.Length - offset - 1;
+            int digitCount = token.Length - offset - 1;
             // The digit run must be 1–6 hex or 1–7 decimal digits. An empty run, a longer run, or
             // one that int.TryParse rejects returns the token unchanged, not a replacement
             // character. These limits also keep the value inside int: six hex digits reach at most
@@ -2188,8 +2188,8 @@ internal static class CommonMarkEntities
             // overflows. Leading zeros count toward the limit, so "&#0000065;" (7 digits) gives
             // "A" while "&#00000065;" (8 digits) is returned as is. NumberStyles.None admits
             // digits only, so "&#-5;" or "&#+5;" fails and comes back verbatim.
-            if (intLength < 1 || intLength > (isHex ? 6 : 7)
-                || !int.TryParse(token.AsSpan(offset, intLength),
+            if (digitCount < 1 || digitCount > (isHex ? 6 : 7)
+                || !int.TryParse(token.AsSpan(offset, digitCount),
                     isHex ? NumberStyles.HexNumber : NumberStyles.None,
                     CultureInfo.InvariantCulture, out int code))
                 return token;

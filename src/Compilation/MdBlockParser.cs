@@ -696,10 +696,10 @@ internal static class MdBlockParser
             var segments = new List<MdSourceSegment>();
             var text = Content(lines, segments);
             var info = MdBlockSyntax.Decode(body[node.InfoStart..node.InfoEnd]);
-            var word = info.AsSpan().IndexOfAny(' ', '\t');
+            var wordEnd = info.AsSpan().IndexOfAny(' ', '\t');
             // Every line up to a closing fence is a content line, so the last one ends the content.
             var contentEnd = lines.Count > 0 ? lines[^1].Next : node.ContentStart;
-            return new LithoCode(true, text, info.Length == 0 ? null : word < 0 ? info : info[..word], span)
+            return new LithoCode(true, text, info.Length == 0 ? null : wordEnd < 0 ? info : info[..wordEnd], span)
             {
                 FenceSyntax = new MdFenceSyntax(
                     new SourceSpan(node.Start, node.FenceLength),

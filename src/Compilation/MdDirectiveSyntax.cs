@@ -113,14 +113,14 @@ internal sealed class MdDirectiveSyntax
 
         // Walks back to the start of the last line, but never before bodyStart. A one-line
         // envelope therefore has no separate closing line and stays unterminated.
-        var candidateFenceEnd = span.End;
-        while (candidateFenceEnd > bodyStart && source[candidateFenceEnd - 1] is not ('\n' or '\r'))
+        var lastLineStart = span.End;
+        while (lastLineStart > bodyStart && source[lastLineStart - 1] is not ('\n' or '\r'))
         {
             context?.Scan();
-            candidateFenceEnd--;
+            lastLineStart--;
         }
 
-        var markerEnd = candidateFenceEnd;
+        var markerEnd = lastLineStart;
         while (markerEnd < span.End && source[markerEnd] is '\t' or ' ' or '>')
         {
             markerEnd++;
@@ -138,14 +138,14 @@ internal sealed class MdDirectiveSyntax
         // The closing fence must be the last line of the envelope. It may be indented with tabs,
         // spaces or '>', and may be followed only by tabs or spaces. After "::::" a closing ":::"
         // is too short, so the directive stays open.
-        var closing = candidateFenceEnd >= bodyStart
+        var closing = lastLineStart >= bodyStart
             && closingEnd - closingStart >= openingLength
             && markerEnd == span.End
             ? new MdRawRange(closingStart, closingEnd - closingStart)
             : (MdRawRange?)null;
         // Content stops before the closing line, so the line break ending the body is part of it.
         // An unclosed directive's content runs to the envelope end.
-        var contentEnd = closing.HasValue ? candidateFenceEnd : span.End;
+        var contentEnd = closing.HasValue ? lastLineStart : span.End;
 
         var attributes = new List<MdDirectiveAttribute>();
         var diagnostics = new List<MdDiagnostic>();

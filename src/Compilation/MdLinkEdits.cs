@@ -112,10 +112,10 @@ internal static class MdLinkEdits {
             }
         }
         cancellationToken.ThrowIfCancellationRequested();
-        MdRawRange range2 = target.Value;
+        MdRawRange targetRange = target.Value;
         edit = new MdSourceEdit(
-            new MdSourceRange(source, range2),
-            source.Text.Substring(range2.Start, range2.Length),
+            new MdSourceRange(source, targetRange),
+            source.Text.Substring(targetRange.Start, targetRange.Length),
             encoded.ToString());
         return true;
     }

@@ -286,7 +286,7 @@ internal static class MdSyntaxFactory
                 // A precomputed target wins even when its value is null, and then no fallback to
                 // the syntax target happens. The lookup only matches when raw equals the link's
                 // span exactly.
-                MdRawRange? syntheticTarget = raw is { } sourceRaw && links.TryGetValue(sourceRaw, out MdRawRange? target)
+                MdRawRange? linkTarget = raw is { } sourceRaw && links.TryGetValue(sourceRaw, out MdRawRange? target)
                     ? target
                     : Range(link.LinkSyntax?.Target);
                 return new MdSyntaxNode(
@@ -294,7 +294,7 @@ internal static class MdSyntaxFactory
                     raw,
                     children,
                     target: link.Url,
-                    targetRawSpan: syntheticTarget,
+                    targetRawSpan: linkTarget,
                     title: link.Title,
                     referenceLabel: link.LinkSyntax?.ReferenceLabel,
                     contentRawSpan: MdSyntaxDetails.LinkLabel(rawText, raw, reference: false, context),
@@ -409,7 +409,7 @@ internal static class MdSyntaxFactory
         {
             cancellationToken.ThrowIfCancellationRequested();
             context.Scan();
-            if (children[index].RawSpan is not { } start)
+            if (children[index].RawSpan is not { } childSpan)
             {
                 continue;
             }
@@ -417,7 +417,7 @@ internal static class MdSyntaxFactory
             // A child that reaches outside its parent's span is handled here. If the parent is
             // emphasis or strikethrough, the parent drops its own span instead. Once raw is null,
             // later children are no longer tested against it.
-            if (raw is { } range && (start.Start < range.Start || start.End > range.End))
+            if (raw is { } range && (childSpan.Start < range.Start || childSpan.End > range.End))
             {
                 if (source is LithoEmphasis or LithoStrike)
                 {
@@ -441,7 +441,7 @@ internal static class MdSyntaxFactory
             // spans, popped newest first, and popping stops at the first non-delimiter. The
             // null-forgiving access holds because only children that still have a span are ever
             // pushed.
-            while (stack.Count > 0 && start.Start < children[stack.Peek()].RawSpan!.Value.End)
+            while (stack.Count > 0 && childSpan.Start < children[stack.Peek()].RawSpan!.Value.End)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 context.Scan();
