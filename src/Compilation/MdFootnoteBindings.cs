@@ -111,11 +111,11 @@ internal sealed class MdFootnoteDefinitionFacts
         this.node = node;
         // Node spans are relative to the body. Adding the offset gives raw source positions, and
         // checked throws instead of wrapping on overflow.
-        RawSpan = new(checked(this.node.Span.Start + offset), this.node.Span.Length);
+        RawSpan = new(checked(node.Span.Start + offset), node.Span.Length);
         LabelRawSpan = new(
-            checked(this.node.LabelSpan.Start + offset),
-            this.node.LabelSpan.Length);
-        ContentRawSpans = Content(this.node, offset);
+            checked(node.LabelSpan.Start + offset),
+            node.LabelSpan.Length);
+        ContentRawSpans = Content(node, offset);
     }
 
     internal string Label => node.Label;
@@ -156,10 +156,10 @@ internal sealed class MdFootnoteReferenceFacts
     public MdFootnoteReferenceFacts(LithoFootnoteReference node, int offset)
     {
         this.node = node;
-        RawSpan = new(checked(this.node.Span.Start + offset), this.node.Span.Length);
+        RawSpan = new(checked(node.Span.Start + offset), node.Span.Length);
         LabelRawSpan = new(
-            checked(this.node.LabelSpan.Start + offset),
-            this.node.LabelSpan.Length);
+            checked(node.LabelSpan.Start + offset),
+            node.LabelSpan.Length);
     }
 
     internal string Label => node.Label;

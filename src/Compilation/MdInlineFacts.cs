@@ -45,7 +45,7 @@ internal static class MdInlineFacts
         {
             // Skips exit events, so each leaf counts once, and non-leaf nodes, whose LeafText is null.
             if (isExit || LeafText(node) is not { } text) continue;
-            if ((node.Projection ?? MdSourceMapping.Unknown(text)) is { } projection) parts.Add(projection);
+            parts.Add(node.Projection ?? MdSourceMapping.Unknown(text));
         }
 
         return MdSourceMapping.Join(parts);

@@ -39,7 +39,7 @@ internal static class MdParser
         MdAnalysisResult.Validate(parts);
         Outcome outcome = Run(rawText, scopeId, sourceId, sourceVersion, options, cancellationToken, reuse, parts);
         return new MdAnalysisResult(outcome.Facts, outcome.Root, parts,
-            outcome.Unsupported is null ? MdFreeze.Empty<MdUnsupportedSyntaxCandidate>() : outcome.Unsupported,
+            outcome.Unsupported ?? MdFreeze.Empty<MdUnsupportedSyntaxCandidate>(),
             keepBlocks ? outcome.Blocks ?? MdFreeze.Empty<LithoBlock>() : null);
     }
 
@@ -142,8 +142,7 @@ internal static class MdParser
     {
         if (options.IsCommonMark || options.InputKind == MdInputKind.Fragment)
             return new MdRawRange(0, raw.Length);
-        CancellationToken cancellationToken = context.CancellationToken;
-        MdFrontMatterEnvelope envelope = MdFrontMatterScan.Scan(raw, cancellationToken, context);
+        MdFrontMatterEnvelope envelope = MdFrontMatterScan.Scan(raw, context.CancellationToken, context);
         if (envelope.Opening is not { } opening)
         {
             MdRawRange body = envelope.Body ?? new MdRawRange(0, raw.Length);

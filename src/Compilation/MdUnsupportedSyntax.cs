@@ -78,7 +78,7 @@ internal static class MdUnsupportedSyntax
                         }
 
             // Charges the sort up front at a flat 32 units per range.
-            context.Scan((long)excluded.Count * 32L);
+            context.Scan(excluded.Count * 32L);
             excluded.Sort(static (left, right) => left.Start.CompareTo(right.Start));
             var write = 0;
             for (var read = 0; read < excluded.Count; read++)
